@@ -338,14 +338,14 @@ namespace SamModOrganizer
                 // report the diagonal code or only one axis would resize.
                 if (!onTitleBar && (left || right || top || bottom))
                 {
-                    if (left && top) m.Result = HTTOPLEFT;
-                    else if (right && top) m.Result = HTTOPRIGHT;
-                    else if (left && bottom) m.Result = HTBOTTOMLEFT;
-                    else if (right && bottom) m.Result = HTBOTTOMRIGHT;
-                    else if (left) m.Result = HTLEFT;
-                    else if (right) m.Result = HTRIGHT;
-                    else if (top) m.Result = HTTOP;
-                    else if (bottom) m.Result = HTBOTTOM;
+                    if (left && top) m.Result = (IntPtr)HTTOPLEFT;
+                    else if (right && top) m.Result = (IntPtr)HTTOPRIGHT;
+                    else if (left && bottom) m.Result = (IntPtr)HTBOTTOMLEFT;
+                    else if (right && bottom) m.Result = (IntPtr)HTBOTTOMRIGHT;
+                    else if (left) m.Result = (IntPtr)HTLEFT;
+                    else if (right) m.Result = (IntPtr)HTRIGHT;
+                    else if (top) m.Result = (IntPtr)HTTOP;
+                    else if (bottom) m.Result = (IntPtr)HTBOTTOM;
                 }
                 else
                 {

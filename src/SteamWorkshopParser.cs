@@ -238,7 +238,7 @@ namespace SamModOrganizer
                     using (var response = await _http.GetAsync(url, cancellationToken).ConfigureAwait(false))
                     {
                         response.EnsureSuccessStatusCode();
-                        return await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+                        return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException)

@@ -1,0 +1,42 @@
+using System.IO;
+
+namespace SamModOrganizer.Tests
+{
+    public class PresetModSelectorFormTests
+    {
+        private static (PresetModSelectorForm form, string folder) MakeEditor(string presetName)
+        {
+            string folder = Path.Combine(TestUi.TempDir(), "Presets", "Fusion");
+            var form = new PresetModSelectorForm(folder, new HashSet<string> { "1", "2", "3" });
+            form.SetModsWithIds(
+                new[] { ("Alpha", "1"), ("Beta", "2"), ("Gamma", "3") },
+                new[] { "Alpha", "Gamma" });
+            TestUi.Get<TextBox>(form, "_txtPresetName").Text = presetName;
+            form.Show();
+            return (form, folder);
+        }
+
+        [Fact]
+        public void Ok_SavesTickedModsUnderPresetName()
+        {
+            var (form, folder) = MakeEditor("My preset");
+            TestUi.AnswerMessageBoxes(() => TestUi.Get<Button>(form, "_btnOk").PerformClick());
+
+            string file = Path.Combine(folder, "My preset.txt");
+            Assert.Equal(new[] { "Alpha", "Gamma" }, File.ReadAllLines(file));
+            Assert.Equal(DialogResult.OK, form.DialogResult);
+        }
+
+        [Fact]
+        public void Ok_WithEmptyName_SavesNothingAndStaysOpen()
+        {
+            var (form, folder) = MakeEditor("  ");
+            var shown = TestUi.AnswerMessageBoxes(() => TestUi.Get<Button>(form, "_btnOk").PerformClick());
+
+            Assert.Single(shown);
+            Assert.False(Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0);
+            Assert.NotEqual(DialogResult.OK, form.DialogResult);
+            form.Dispose();
+        }
+    }
+}

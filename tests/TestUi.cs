@@ -24,11 +24,43 @@ namespace SamModOrganizer.Tests
             return m.Invoke(target, args);
         }
 
+        /// <summary>
+        /// Points the Steam registry value (Mono keeps it under $HOME/.mono/registry) at a folder
+        /// and puts the old value back when disposed.
+        /// </summary>
+        public static IDisposable SteamPath(string steamRoot)
+        {
+            var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Valve\\Steam");
+            object old = key.GetValue("SteamPath");
+            key.SetValue("SteamPath", steamRoot);
+            return new Restore(() =>
+            {
+                if (old == null) key.DeleteValue("SteamPath", false);
+                else key.SetValue("SteamPath", old);
+                key.Dispose();
+            });
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action _undo;
+            public Restore(Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+
         public static string TempDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "smo-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        /// <summary>Writes a file, making its folders; returns its path.</summary>
+        public static string Put(string path, string text = "")
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
+            return path;
         }
 
         /// <summary>

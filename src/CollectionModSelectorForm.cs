@@ -314,6 +314,9 @@ namespace SamModOrganizer
 
             // When a column is resized, recalculate positions
             _grid.ColumnWidthChanged += (s, e) => {
+                // Mono raises this while the constructor sizes the grid, before there is a window
+                // to post to; the Shown handler lays out again anyway.
+                if (!IsHandleCreated) return;
                 BeginInvoke(new System.Action(() => {
                     LayoutControls();
                     UpdateCustomScrollBar();

@@ -28,7 +28,8 @@ namespace SamModOrganizer
 
     public class SteamWorkshopParser
     {
-        private const string WorkshopBaseUrl = "https://steamcommunity.com/sharedfiles/filedetails/?id=";
+        // SMO_WORKSHOP_URL points the parser at another server (a local stand-in where Steam cannot be reached).
+        private static string WorkshopBaseUrl => Environment.GetEnvironmentVariable("SMO_WORKSHOP_URL") ?? "https://steamcommunity.com/sharedfiles/filedetails/?id=";
         private static readonly HttpClient _http;
         private static readonly Regex IdRegex = new Regex(@"id=(\d+)", RegexOptions.Compiled);
         private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(60);

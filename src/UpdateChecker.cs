@@ -40,7 +40,8 @@ namespace SamModOrganizer
                 // читаем, какую версию уже пропустил пользователь
                 string skipVersion = File.Exists(SKIP_VERSION_FILE) ? File.ReadAllText(SKIP_VERSION_FILE).Trim() : null;
 
-                string url = $"https://api.github.com/repos/eltavo/Multi-Mod-Manager-Serious-Sam-/releases/latest";
+                // SMO_RELEASE_URL points the check at another release server (a local stand-in).
+                string url = Environment.GetEnvironmentVariable("SMO_RELEASE_URL") ?? $"https://api.github.com/repos/eltavo/Multi-Mod-Manager-Serious-Sam-/releases/latest";
                 var response = await _http.GetAsync(url);
 
                 if (!response.IsSuccessStatusCode)

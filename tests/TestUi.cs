@@ -64,27 +64,58 @@ namespace SamModOrganizer.Tests
         }
 
         /// <summary>
-        /// Runs action while a timer closes every message box that opens, answering it with the
-        /// given result; returns the texts of the boxes that were shown.
+        /// Pumps the UI thread's messages (where awaits and BeginInvoke land) until done() or ten seconds.
+        /// </summary>
+        public static void PumpUntil(Func<bool> done)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < 10000)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+        }
+
+        /// <summary>
+        /// Runs action while a background poller hands every window that opens meanwhile to
+        /// answer, on that window's own thread (a modal dialog may run on any thread).
+        /// </summary>
+        public static void AnswerDialogs(Action action, Action<Form> answer)
+        {
+            var seen = new HashSet<Form>(Application.OpenForms.Cast<Form>());
+            bool stop = false;
+            var poller = new System.Threading.Thread(() =>
+            {
+                while (!stop)
+                {
+                    System.Threading.Thread.Sleep(50);
+                    Form[] forms;
+                    try { forms = Application.OpenForms.Cast<Form>().ToArray(); } catch { continue; }
+                    foreach (var f in forms)
+                    {
+                        if (f.IsHandleCreated && f.Visible && seen.Add(f))
+                            f.BeginInvoke(new MethodInvoker(() => answer(f)));
+                    }
+                }
+            }) { IsBackground = true };
+            poller.Start();
+            try { action(); }
+            finally { stop = true; poller.Join(); }
+        }
+
+        /// <summary>
+        /// Runs action answering each message box with the given result; returns their texts.
         /// </summary>
         public static List<string> AnswerMessageBoxes(Action action, DialogResult answer = DialogResult.OK)
         {
             var texts = new List<string>();
-            using (var timer = new System.Windows.Forms.Timer { Interval = 50 })
+            AnswerDialogs(action, f =>
             {
-                timer.Tick += (s, e) =>
-                {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    {
-                        if (f.GetType().Name != "MessageBoxForm") continue;
-                        texts.Add(Get<string>(f, "msgbox_text"));
-                        f.DialogResult = answer;
-                        f.Close();
-                    }
-                };
-                timer.Start();
-                action();
-            }
+                if (f.GetType().Name != "MessageBoxForm") return;
+                texts.Add(Get<string>(f, "msgbox_text"));
+                f.DialogResult = answer;
+                f.Close();
+            });
             return texts;
         }
     }

@@ -49,10 +49,21 @@ namespace SamModOrganizer
         {
             if (e.Button != MouseButtons.Left) return;
             _dragging = true;
-            ReleaseCapture();
-            // Releasing capture and posting a left-button-down on the caption area hands the drag
-            // to the system's own window-move loop, which returns when the button is released.
-            SendMessage(_owner.Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+            try
+            {
+                ReleaseCapture();
+                // Releasing capture and posting a left-button-down on the caption area hands the drag
+                // to the system's own window-move loop, which returns when the button is released.
+                SendMessage(_owner.Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+            }
+            catch (DllNotFoundException)
+            {
+                // No user32 (Mono on Linux): the window is not dragged.
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // user32 without these entry points (Mono): the window is not dragged.
+            }
         }
 
         private void TitleBar_MouseDown(object sender, MouseEventArgs e) => BeginDrag(e);

@@ -565,6 +565,24 @@ namespace SamModOrganizer
         }
 
         // Show the preview image of the selected mod row
+        /// <summary>
+        /// Empties the preview. An image that belongs to the preview cache is only detached; the
+        /// cache disposes it on eviction. Any other image is disposed here.
+        /// </summary>
+        private void ClearPreviewImage()
+        {
+            if (pictureBox != null && pictureBox.Image != null)
+            {
+                var image = pictureBox.Image;
+                pictureBox.Image = null;
+                if (!_previewThumbCache.ContainsValue(image))
+                    SafeDispose(image, "ClearPreviewImage: disposing preview image");
+            }
+            _currentPreviewPath = null;
+        }
+
+        private void ClearPreviewUI() => ClearPreviewImage();
+
         private void UpdatePreviewForSelectedRow()
         {
             if (pictureBox == null || dataGridView == null) return;

@@ -1,0 +1,102 @@
+using System.IO;
+
+namespace SamModOrganizer.Tests
+{
+    public class MainWindowTests
+    {
+        private static readonly string[] FusionMods = { "Big Arena", "Japanese Castle", "Weapon Pack" };
+
+        [Fact]
+        public void Startup_DetectsInstalledGamesAndListsTheCurrentGamesMods()
+        {
+            using (var w = new MainWindow())
+            {
+                Assert.Equal(5, w.Field<HashSet<GameKind>>("_installedGames").Count);
+                Assert.Equal(GameKind.Fusion, w.Field<GameKind>("_currentGame"));
+                Assert.Equal(FusionMods, w.VisibleNames.OrderBy(n => n));
+                var arena = w.Row("Big Arena");
+                Assert.Equal("https://steamcommunity.com/sharedfiles/filedetails/?id=1001", arena.Cells["WorkshopUrl"].Value);
+                Assert.Equal(Path.GetDirectoryName(w.WorkshopFile("564310", "1001", "x")), arena.Cells["FolderPath"].Value);
+                Assert.True(w.IsEnabled("Big Arena"));
+            }
+        }
+
+        [Fact]
+        public void UntickingAModernMod_WritesItsDisabledMarker_TickingRemovesIt()
+        {
+            using (var w = new MainWindow())
+            {
+                string marker = w.ModernDisabledMarker("Serious Sam Fusion 2017", "1002");
+                w.SetEnabled("Weapon Pack", false);
+                Assert.True(File.Exists(marker));
+                w.SetEnabled("Weapon Pack", true);
+                Assert.False(File.Exists(marker));
+            }
+        }
+
+        [Fact]
+        public void UntickingAClassicMod_RenamesItsArchive_TickingRenamesItBack()
+        {
+            using (var w = new MainWindow("BFE"))
+            {
+                Assert.Equal(GameKind.BFE, w.Field<GameKind>("_currentGame"));
+                Assert.Equal(new[] { "Desert Skins", "Egypt Remix" }, w.VisibleNames.OrderBy(n => n));
+
+                string archive = w.WorkshopFile("41070", "4001", "zz4001.gro");
+                w.SetEnabled("Egypt Remix", false);
+                Assert.False(File.Exists(archive));
+                Assert.Single(Directory.GetFiles(Path.GetDirectoryName(archive), "*.gro"));
+                w.SetEnabled("Egypt Remix", true);
+                Assert.True(File.Exists(archive));
+            }
+        }
+
+        [Fact]
+        public void DisableAllThenEnableAll_SwitchesEveryMod()
+        {
+            using (var w = new MainWindow())
+            {
+                w.Field<Button>("button3").PerformClick();
+                Assert.All(FusionMods, n => Assert.False(w.IsEnabled(n)));
+                Assert.Equal(3, Directory.GetFiles(Path.GetDirectoryName(w.ModernDisabledMarker("Serious Sam Fusion 2017", "x")), "*.disabled").Length);
+
+                w.Field<Button>("button2").PerformClick();
+                Assert.All(FusionMods, n => Assert.True(w.IsEnabled(n)));
+                Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(w.ModernDisabledMarker("Serious Sam Fusion 2017", "x")), "*.disabled"));
+            }
+        }
+
+        [Fact]
+        public void Search_HidesRowsThatDoNotMatch_AndClearShowsThemAgain()
+        {
+            using (var w = new MainWindow())
+            {
+                var search = w.Field<TextBox>("textBox1");
+                search.Text = "arena";
+                Assert.Equal(new[] { "Big Arena" }, w.VisibleNames);
+
+                w.Field<Button>("button5").PerformClick();
+                Assert.Equal("", search.Text);
+                Assert.Equal(FusionMods, w.VisibleNames.OrderBy(n => n));
+            }
+        }
+
+        [Fact]
+        public void SwitchingGame_RemembersItAndListsItsMods()
+        {
+            using (var w = new MainWindow())
+            {
+                var button = w.Field<Button>("btnSwitchGame");
+                w.MouseUp(button, MouseButtons.Left);
+                Assert.Equal(GameKind.SiberianMayhem, w.Field<GameKind>("_currentGame"));
+                Assert.Equal("SiberianMayhem", File.ReadAllText(Path.Combine(w.Root, "MultiManager_LastGame.txt")));
+                Assert.Equal(new[] { "Siberian Outpost", "Snow Weapons" }, w.VisibleNames.OrderBy(n => n));
+
+                w.MouseUp(button, MouseButtons.Right);
+                w.MouseUp(button, MouseButtons.Right);
+                Assert.Equal(GameKind.TSEHD, w.Field<GameKind>("_currentGame"));
+                Assert.Equal(new[] { "Jungle Sounds", "Sierra de Chiapas" }, w.VisibleNames.OrderBy(n => n));
+            }
+        }
+    }
+}

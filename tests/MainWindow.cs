@@ -86,6 +86,34 @@ namespace SamModOrganizer.Tests
             Pump();
         }
 
+        /// <summary>Raises a control's protected On&lt;Event&gt; method, as the user's input does.</summary>
+        public void Raise(Control control, string onMethod, EventArgs args)
+        {
+            control.GetType().GetMethod(onMethod, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { args.GetType() }, null)
+                .Invoke(control, new object[] { args });
+            Pump(100);
+        }
+
+        /// <summary>Clicks a cell of the named mod's row.</summary>
+        public void ClickCell(string name, string column) =>
+            Raise(Grid, "OnCellClick", new DataGridViewCellEventArgs(Grid.Columns[column].Index, Row(name).Index));
+
+        /// <summary>Clicks the item with the given text of a context menu field of the form.</summary>
+        public void ClickMenuItem(string menuField, string text)
+        {
+            Field<ContextMenuStrip>(menuField).Items.OfType<ToolStripItem>().Single(i => i.Text == text).PerformClick();
+            Pump(100);
+        }
+
+        /// <summary>A per-game file the program keeps beside itself, read as lines (none when missing).</summary>
+        public string[] ProgramFile(string name)
+        {
+            string path = Path.Combine(Application.StartupPath, name);
+            return File.Exists(path) ? File.ReadAllLines(path) : new string[0];
+        }
+
+        public bool IsChecked(string name, string column) => Convert.ToBoolean(Row(name).Cells[column].Value ?? false);
+
         public string ModernDisabledMarker(string game, string id) => Path.Combine(SteamApps, "common", game, "Temp", "SteamWorkshop", id + ".disabled");
 
         public string WorkshopFile(string appId, string id, string file) => Path.Combine(SteamApps, "workshop", "content", appId, id, file);

@@ -20,7 +20,13 @@ namespace SamModOrganizer.Tests
         public string StubLog { get; }
         public Form1 Form { get; }
 
-        public MainWindow(string lastGame = null)
+        static MainWindow()
+        {
+            // explorer.exe, xdg-open (Mono's shell handler for URLs) and the games' stand-ins log here.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(WorkshopStandIn.StubsDir, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        }
+
+        public MainWindow(string lastGame = null, Action<string> beforeStart = null)
         {
             ClearProgramFiles();
             var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(WorkshopStandIn.StubsDir, "steam_library.py") + "\" \"" + Root + "\"")
@@ -44,6 +50,7 @@ namespace SamModOrganizer.Tests
             Environment.CurrentDirectory = Root;
             if (lastGame != null)
                 File.WriteAllText("MultiManager_LastGame.txt", lastGame);
+            beforeStart?.Invoke(SteamApps);
 
             Form = new Form1();
             Form.Show();
@@ -112,6 +119,39 @@ namespace SamModOrganizer.Tests
             return File.Exists(path) ? File.ReadAllLines(path) : new string[0];
         }
 
+        /// <summary>What the stand-ins (games, editors, explorer.exe) were asked, once the log holds text.</summary>
+        public string StubCalls(string text = "")
+        {
+            TestUi.PumpUntil(() => File.Exists(StubLog) && File.ReadAllText(StubLog).Contains(text), 3000);
+            return File.Exists(StubLog) ? File.ReadAllText(StubLog) : string.Empty;
+        }
+
+        /// <summary>The program's own log beside itself.</summary>
+        public string ProgramLog()
+        {
+            string path = Path.Combine(Application.StartupPath, "MultiManager.log");
+            return File.Exists(path) ? File.ReadAllText(path) : string.Empty;
+        }
+
+        /// <summary>Selects the named mod's row as a click on it does.</summary>
+        public void Select(string name)
+        {
+            Grid.ClearSelection();
+            Grid.CurrentCell = Row(name).Cells["ModName"];
+            Pump(200);
+        }
+
+        /// <summary>
+        /// Runs openbox on the test display for as long as the result is not disposed: without a
+        /// window manager nothing maximizes or minimizes a window.
+        /// </summary>
+        public static IDisposable WindowManager()
+        {
+            var wm = Process.Start(new ProcessStartInfo("openbox") { UseShellExecute = false, RedirectStandardError = true });
+            System.Threading.Thread.Sleep(1000);
+            return new TestUi.Restore(() => { try { wm.Kill(); } catch { } wm.Dispose(); });
+        }
+
         public bool IsChecked(string name, string column) => Convert.ToBoolean(Row(name).Cells[column].Value ?? false);
 
         public string ModernDisabledMarker(string game, string id) => Path.Combine(SteamApps, "common", game, "Temp", "SteamWorkshop", id + ".disabled");
@@ -129,10 +169,10 @@ namespace SamModOrganizer.Tests
             ClearProgramFiles();
         }
 
-        // The program keeps favourites, locks, tags, dates, theme and presets beside itself.
+        // The program keeps favourites, locks, tags, dates, its log and presets beside itself.
         private static void ClearProgramFiles()
         {
-            foreach (string f in Directory.GetFiles(Application.StartupPath, "MultiManager_*"))
+            foreach (string f in Directory.GetFiles(Application.StartupPath, "MultiManager*"))
                 File.Delete(f);
             string presets = Path.Combine(Application.StartupPath, "Presets");
             if (Directory.Exists(presets))

@@ -10,7 +10,7 @@ namespace SamModOrganizer.Tests
         private const string FusionTemp = "Serious Sam Fusion 2017";
 
         [Fact]
-        public void Favourites_StarCellTogglesAndIsKept_UnfavoriteAllClears()
+        public void Favourites_StarCellTogglesAndIsKept_UnfavoriteAllClears() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -29,10 +29,10 @@ namespace SamModOrganizer.Tests
                 Assert.All(w.Rows, r => Assert.Equal("", r.Cells["Favorite"].Value));
                 Assert.Empty(w.ProgramFile("MultiManager_Favorites_Fusion.txt"));
             }
-        }
+        });
 
         [Fact]
-        public void Lock_SwitchesTheModOffAndKeepsItOff_LockAllAndUnlockAll()
+        public void Lock_SwitchesTheModOffAndKeepsItOff_LockAllAndUnlockAll() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -55,10 +55,10 @@ namespace SamModOrganizer.Tests
                 Assert.All(w.Rows, r => Assert.False(Convert.ToBoolean(r.Cells["Lock"].Value)));
                 Assert.Empty(w.ProgramFile("MultiManager_Locks_Fusion.txt"));
             }
-        }
+        });
 
         [Fact]
-        public void LockIn_SwitchesTheModOnAndKeepsItOn_LockAllAndUnlockAll_NotForALockedMod()
+        public void LockIn_SwitchesTheModOnAndKeepsItOn_LockAllAndUnlockAll_NotForALockedMod() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -91,10 +91,10 @@ namespace SamModOrganizer.Tests
                 w.SetEnabled("Weapon Pack", false);
                 Assert.False(w.IsEnabled("Weapon Pack"));
             }
-        }
+        });
 
         [Fact]
-        public void RowMenu_CopiesCellsAndTogglesTags_TagsAreKeptAndSearchable()
+        public void RowMenu_CopiesCellsAndTogglesTags_TagsAreKeptAndSearchable() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -130,6 +130,6 @@ namespace SamModOrganizer.Tests
                 RightClickThen("Clear tags");
                 Assert.Equal("", row.Cells["Tags"].Value);
             }
-        }
+        });
     }
 }

@@ -7,7 +7,7 @@ namespace SamModOrganizer.Tests
         private static readonly string[] FusionMods = { "Big Arena", "Japanese Castle", "Weapon Pack" };
 
         [Fact]
-        public void Startup_DetectsInstalledGamesAndListsTheCurrentGamesMods()
+        public void Startup_DetectsInstalledGamesAndListsTheCurrentGamesMods() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -19,10 +19,10 @@ namespace SamModOrganizer.Tests
                 Assert.Equal(Path.GetDirectoryName(w.WorkshopFile("564310", "1001", "x")), arena.Cells["FolderPath"].Value);
                 Assert.True(w.IsEnabled("Big Arena"));
             }
-        }
+        });
 
         [Fact]
-        public void UntickingAModernMod_WritesItsDisabledMarker_TickingRemovesIt()
+        public void UntickingAModernMod_WritesItsDisabledMarker_TickingRemovesIt() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -32,10 +32,10 @@ namespace SamModOrganizer.Tests
                 w.SetEnabled("Weapon Pack", true);
                 Assert.False(File.Exists(marker));
             }
-        }
+        });
 
         [Fact]
-        public void UntickingAClassicMod_RenamesItsArchive_TickingRenamesItBack()
+        public void UntickingAClassicMod_RenamesItsArchive_TickingRenamesItBack() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow("BFE"))
             {
@@ -49,10 +49,10 @@ namespace SamModOrganizer.Tests
                 w.SetEnabled("Egypt Remix", true);
                 Assert.True(File.Exists(archive));
             }
-        }
+        });
 
         [Fact]
-        public void DisableAllThenEnableAll_SwitchesEveryMod()
+        public void DisableAllThenEnableAll_SwitchesEveryMod() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -64,10 +64,10 @@ namespace SamModOrganizer.Tests
                 Assert.All(FusionMods, n => Assert.True(w.IsEnabled(n)));
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(w.ModernDisabledMarker("Serious Sam Fusion 2017", "x")), "*.disabled"));
             }
-        }
+        });
 
         [Fact]
-        public void Search_HidesRowsThatDoNotMatch_AndClearShowsThemAgain()
+        public void Search_HidesRowsThatDoNotMatch_AndClearShowsThemAgain() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -79,10 +79,10 @@ namespace SamModOrganizer.Tests
                 Assert.Equal("", search.Text);
                 Assert.Equal(FusionMods, w.VisibleNames.OrderBy(n => n));
             }
-        }
+        });
 
         [Fact]
-        public void SwitchingGame_RemembersItAndListsItsMods()
+        public void SwitchingGame_RemembersItAndListsItsMods() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())
             {
@@ -97,6 +97,6 @@ namespace SamModOrganizer.Tests
                 Assert.Equal(GameKind.TSEHD, w.Field<GameKind>("_currentGame"));
                 Assert.Equal(new[] { "Jungle Sounds", "Sierra de Chiapas" }, w.VisibleNames.OrderBy(n => n));
             }
-        }
+        });
     }
 }

@@ -17,7 +17,7 @@ namespace SamModOrganizer.Tests
         }
 
         [Fact]
-        public void Ok_SavesTickedModsUnderPresetName()
+        public void Ok_SavesTickedModsUnderPresetName() => TestUi.OnUiThread(() =>
         {
             var (form, folder) = MakeEditor("My preset");
             TestUi.AnswerMessageBoxes(() => TestUi.Get<Button>(form, "_btnOk").PerformClick());
@@ -25,10 +25,10 @@ namespace SamModOrganizer.Tests
             string file = Path.Combine(folder, "My preset.txt");
             Assert.Equal(new[] { "Alpha", "Gamma" }, File.ReadAllLines(file));
             Assert.Equal(DialogResult.OK, form.DialogResult);
-        }
+        });
 
         [Fact]
-        public void Ok_WithEmptyName_SavesNothingAndStaysOpen()
+        public void Ok_WithEmptyName_SavesNothingAndStaysOpen() => TestUi.OnUiThread(() =>
         {
             var (form, folder) = MakeEditor("  ");
             var shown = TestUi.AnswerMessageBoxes(() => TestUi.Get<Button>(form, "_btnOk").PerformClick());
@@ -37,6 +37,6 @@ namespace SamModOrganizer.Tests
             Assert.False(Directory.Exists(folder) && Directory.GetFiles(folder).Length > 0);
             Assert.NotEqual(DialogResult.OK, form.DialogResult);
             form.Dispose();
-        }
+        });
     }
 }

@@ -5,7 +5,7 @@ namespace SamModOrganizer.Tests
     public class SmallControlsTests
     {
         [Fact]
-        public void ToggleSwitch_ClickFlipsCheckedAndRaisesCheckedChangedOnce()
+        public void ToggleSwitch_ClickFlipsCheckedAndRaisesCheckedChangedOnce() => TestUi.OnUiThread(() =>
         {
             var toggle = new ToggleSwitch();
             int raised = 0;
@@ -21,14 +21,14 @@ namespace SamModOrganizer.Tests
             onClick.Invoke(toggle, new object[] { EventArgs.Empty });
             Assert.False(toggle.Checked);
             Assert.Equal(2, raised);
-        }
+        });
 
         [Fact]
-        public void AddonCountLabel_ShowsInstalledThenMissing()
+        public void AddonCountLabel_ShowsInstalledThenMissing() => TestUi.OnUiThread(() =>
         {
             var label = new AddonCountLabel();
             label.SetCounts(5, 2);
             Assert.Equal("5/2", label.Text);
-        }
+        });
     }
 }

@@ -12,6 +12,41 @@ namespace SamModOrganizer.Tests
     /// </summary>
     internal static class TestUi
     {
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> _uiWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+
+        static TestUi()
+        {
+            var ui = new System.Threading.Thread(() =>
+            {
+                foreach (var work in _uiWork.GetConsumingEnumerable())
+                    work();
+            }) { IsBackground = true };
+            ui.SetApartmentState(System.Threading.ApartmentState.STA);
+            ui.Start();
+        }
+
+        /// <summary>
+        /// Runs a test body on the one UI thread all UI tests share. Mono posts every await's
+        /// continuation and BeginInvoke to the thread that first made a control, as the program's
+        /// single UI thread does; a test on another thread would never see them run.
+        /// </summary>
+        public static void OnUiThread(Action body)
+        {
+            Exception error = null;
+            using (var done = new System.Threading.ManualResetEventSlim())
+            {
+                _uiWork.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception e) { error = e; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
         public static T Get<T>(object target, string field)
         {
             var f = target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
@@ -41,7 +76,7 @@ namespace SamModOrganizer.Tests
             });
         }
 
-        private sealed class Restore : IDisposable
+        internal sealed class Restore : IDisposable
         {
             private readonly Action _undo;
             public Restore(Action undo) { _undo = undo; }
@@ -64,12 +99,12 @@ namespace SamModOrganizer.Tests
         }
 
         /// <summary>
-        /// Pumps the UI thread's messages (where awaits and BeginInvoke land) until done() or ten seconds.
+        /// Pumps the UI thread's messages (where awaits and BeginInvoke land) until done() or the timeout.
         /// </summary>
-        public static void PumpUntil(Func<bool> done)
+        public static void PumpUntil(Func<bool> done, int timeoutMs = 10000)
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < 10000)
+            while (!done() && sw.ElapsedMilliseconds < timeoutMs)
             {
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(10);

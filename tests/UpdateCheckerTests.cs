@@ -4,6 +4,8 @@ namespace SamModOrganizer.Tests
 {
     public class UpdateCheckerTests
     {
+        private static readonly List<string> Errors = new List<string>();
+
         // Runs one update check against the stand-in's release, answering the dialog with the
         // given button (and the "do not show" box); returns how many dialogs were shown.
         private static int Check(WorkshopStandIn stand, string release, string button, bool dontShowAgain = false)
@@ -16,6 +18,8 @@ namespace SamModOrganizer.Tests
                 TestUi.PumpUntil(() => check.IsCompleted);
             }, f =>
             {
+                // An error the update shows would otherwise block the check.
+                if (f.GetType().Name == "MessageBoxForm") { Errors.Add(TestUi.Get<string>(f, "msgbox_text")); f.Close(); }
                 if (!(f is UpdateConfirmForm)) return;
                 shown++;
                 f.Controls.OfType<CheckBox>().Single().Checked = dontShowAgain;
@@ -35,7 +39,7 @@ namespace SamModOrganizer.Tests
         }
 
         [Fact]
-        public void NewerRelease_ShowsDialog_AndDoNotShowAgainSilencesTheNextCheck()
+        public void NewerRelease_ShowsDialog_AndDoNotShowAgainSilencesTheNextCheck() => TestUi.OnUiThread(() =>
         {
             using (var stand = new WorkshopStandIn())
             {
@@ -47,19 +51,19 @@ namespace SamModOrganizer.Tests
                     return 0;
                 });
             }
-        }
+        });
 
         [Fact]
-        public void OlderRelease_ShowsNothing()
+        public void OlderRelease_ShowsNothing() => TestUi.OnUiThread(() =>
         {
             using (var stand = new WorkshopStandIn())
             {
                 Assert.Equal(0, InTempDir(dir => Check(stand, "old", "Cancel")));
             }
-        }
+        });
 
         [Fact]
-        public void UpdateNow_DownloadsTheReleaseFilesAndHandsTheScriptToPowershell()
+        public void UpdateNow_DownloadsTheReleaseFilesAndHandsTheScriptToPowershell() => TestUi.OnUiThread(() =>
         {
             string log = Path.Combine(TestUi.TempDir(), "stubs.log");
             string oldPath = Environment.GetEnvironmentVariable("PATH");
@@ -72,6 +76,7 @@ namespace SamModOrganizer.Tests
                     Assert.Equal(1, InTempDir(dir => Check(stand, "latest", "Update now")));
                 }
                 TestUi.PumpUntil(() => File.Exists(log));
+                Assert.Empty(Errors);
 
                 Assert.Equal("new readme", File.ReadAllText(Path.Combine(Path.GetTempPath(), "README.txt")));
                 string recorded = File.ReadAllText(log);
@@ -84,6 +89,6 @@ namespace SamModOrganizer.Tests
                 Environment.SetEnvironmentVariable("PATH", oldPath);
                 Environment.SetEnvironmentVariable("SMO_STUB_LOG", null);
             }
-        }
+        });
     }
 }

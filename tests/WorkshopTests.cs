@@ -5,7 +5,7 @@ namespace SamModOrganizer.Tests
     public class WorkshopTests
     {
         [Fact]
-        public void Parser_LoadMod_ReturnsTitleAndRequiredIds()
+        public void Parser_LoadMod_ReturnsTitleAndRequiredIds() => TestUi.OnUiThread(() =>
         {
             using (new WorkshopStandIn())
             {
@@ -14,34 +14,38 @@ namespace SamModOrganizer.Tests
                 Assert.Equal(new[] { "1002", "1999" }, info.Required.Select(d => d.Id));
                 Assert.Equal("Weapon Pack", info.Required[0].Name);
             }
-        }
+        });
 
         [Fact]
-        public void Parser_UnknownId_EndsInSteamWorkshopException()
+        public void Parser_UnknownId_EndsInSteamWorkshopException() => TestUi.OnUiThread(() =>
         {
             using (new WorkshopStandIn())
             {
                 Assert.Throws<SteamWorkshopException>(() => new SteamWorkshopParser().LoadMod("424242"));
             }
-        }
+        });
 
         [Fact]
-        public void CollectionDialog_ListsItemsAndMarksInstalledOnes()
+        public void CollectionDialog_ListsItemsAndMarksInstalledOnes() => TestUi.OnUiThread(() =>
         {
             using (var stand = new WorkshopStandIn())
             using (var dialog = new CollectionModSelectorForm(new Dictionary<string, string>(), new HashSet<string> { "1001", "zz1002" }, false))
             {
-                var load = dialog.LoadCollectionAsync(stand.BaseUrl + "/sharedfiles/filedetails/?id=9000");
-                TestUi.PumpUntil(() => load.IsCompleted);
+                var errors = TestUi.AnswerMessageBoxes(() =>
+                {
+                    var load = dialog.LoadCollectionAsync(stand.BaseUrl + "/sharedfiles/filedetails/?id=9000");
+                    TestUi.PumpUntil(() => load.IsCompleted);
+                });
+                Assert.Empty(errors);
 
                 var rows = TestUi.Get<DataGridView>(dialog, "_grid").Rows.Cast<DataGridViewRow>()
                     .ToDictionary(r => (string)r.Cells["WorkshopId"].Value, r => (string)r.Cells["Status"].Value);
                 Assert.Equal(new Dictionary<string, string> { ["1001"] = "Downloaded", ["1002"] = "Downloaded", ["1999"] = "Not downloaded" }, rows);
             }
-        }
+        });
 
         [Fact]
-        public void TitleResolver_WritesWorkshopTitleOverCjkNameAndLeavesLatinName()
+        public void TitleResolver_WritesWorkshopTitleOverCjkNameAndLeavesLatinName() => TestUi.OnUiThread(() =>
         {
             using (new WorkshopStandIn())
             using (var owner = new Form())
@@ -64,6 +68,6 @@ namespace SamModOrganizer.Tests
                 Assert.Equal("My own name", grid.Rows[1].Cells["ModName"].Value);
                 Assert.Equal("Japanese Castle", WorkshopTitleResolver.TryGetCachedTitle("1003"));
             }
-        }
+        });
     }
 }

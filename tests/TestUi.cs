@@ -18,6 +18,10 @@ namespace SamModOrganizer.Tests
         {
             var ui = new System.Threading.Thread(() =>
             {
+                // The program's UI thread makes the first control, so it owns the sync context
+                // that Mono posts every await and BeginInvoke to. Without this, the first test
+                // to make a control (possibly on a pool thread after an await) would own it.
+                System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
                 foreach (var work in _uiWork.GetConsumingEnumerable())
                     work();
             }) { IsBackground = true };

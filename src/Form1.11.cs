@@ -149,8 +149,8 @@ namespace SamModOrganizer
 
         #region Grid and toolbar handlers
         /// <summary>
-        /// Opens the workshop link of the clicked row. Reacts only to clicks in the WorkshopUrl
-        /// column and ignores header clicks (index -1).
+        /// Opens the workshop link of the clicked row, and commits a click on an Enable box.
+        /// Ignores header clicks (index -1).
         /// </summary>
         private void dataGridView_CellContentClick(object sender, DataGridViewCellEventArgs e)
         {
@@ -161,6 +161,14 @@ namespace SamModOrganizer
             DataGridViewColumn col = dataGridView.Columns[e.ColumnIndex];
             if (col == null)
                 return;
+            if (string.Equals(col.Name, "CheckBox", StringComparison.Ordinal))
+            {
+                // Mono never raises CurrentCellDirtyStateChanged, so the click is committed here;
+                // left pending, the next mouse press would commit it after the box had toggled
+                // again. On Windows the value is already committed and this ends the edit.
+                dataGridView.EndEdit();
+                return;
+            }
             if (!string.Equals(col.Name, "WorkshopUrl", StringComparison.Ordinal))
                 return;
 

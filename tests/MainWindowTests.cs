@@ -27,9 +27,16 @@ namespace SamModOrganizer.Tests
             using (var w = new MainWindow())
             {
                 string marker = w.ModernDisabledMarker("Serious Sam Fusion 2017", "1002");
-                w.SetEnabled("Weapon Pack", false);
+                w.MouseClickCell("Weapon Pack", "CheckBox");
                 Assert.True(File.Exists(marker));
-                w.SetEnabled("Weapon Pack", true);
+
+                // One click stays, after a click elsewhere and after Refresh.
+                w.MouseClickCell("Big Arena", "ModName");
+                w.Field<Button>("btnRefreshMods").PerformClick();
+                Assert.False(w.IsEnabled("Weapon Pack"));
+                Assert.True(File.Exists(marker));
+
+                w.MouseClickCell("Weapon Pack", "CheckBox");
                 Assert.False(File.Exists(marker));
             }
         });

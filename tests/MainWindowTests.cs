@@ -59,6 +59,18 @@ namespace SamModOrganizer.Tests
         });
 
         [Fact]
+        public void HorizontalBar_SpansTheColumnsThatDoNotFit() => TestUi.OnUiThread(() =>
+        {
+            using (var w = new MainWindow())
+            {
+                var bar = w.Field<DarkHScrollBar>("_gridHScroll");
+                int columns = w.Grid.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Sum(c => c.Width);
+                Assert.True(bar.Visible);
+                Assert.Equal(columns - w.Grid.ClientSize.Width, bar.Maximum);
+            }
+        });
+
+        [Fact]
         public void DisableAllThenEnableAll_SwitchesEveryMod() => TestUi.OnUiThread(() =>
         {
             using (var w = new MainWindow())

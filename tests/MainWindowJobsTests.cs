@@ -100,10 +100,15 @@ namespace SamModOrganizer.Tests
             {
                 var row = w.Row("Big Arena");
                 // The menu is built afresh on each right-click, from the row as it is then.
-                void RightClickThen(string item)
+                ContextMenuStrip RightClick()
                 {
                     w.Raise(w.Grid, "OnCellMouseDown", new DataGridViewCellMouseEventArgs(w.Grid.Columns["ModName"].Index, row.Index, 5, 5, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0)));
                     Assert.True(w.Field<ContextMenuStrip>("_gridCopyContextMenu").Visible);
+                    return w.Field<ContextMenuStrip>("_gridCopyContextMenu");
+                }
+                void RightClickThen(string item)
+                {
+                    RightClick();
                     w.ClickMenuItem("_gridCopyContextMenu", item);
                 }
 
@@ -123,6 +128,11 @@ namespace SamModOrganizer.Tests
                 RightClickThen("Tag: weapons");
                 Assert.Equal("maps, weapons", row.Cells["Tags"].Value);
                 Assert.Equal(new[] { "1001|maps,weapons" }, w.ProgramFile("MultiManager_Tags_Fusion.txt"));
+                // The Tags column is hidden: the menu marks the mod's tags, in a margin they draw in.
+                var menu = RightClick();
+                Assert.Equal(new[] { "Tag: weapons", "Tag: maps" }, menu.Items.OfType<ToolStripMenuItem>().Where(i => i.Checked).Select(i => i.Text));
+                Assert.True(menu.ShowCheckMargin || menu.ShowImageMargin);
+                menu.Close();
                 w.Field<TextBox>("textBox1").Text = "weapons";
                 Assert.Contains("Big Arena", w.VisibleNames);
                 w.Field<TextBox>("textBox1").Text = "";

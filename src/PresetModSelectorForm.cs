@@ -575,8 +575,8 @@ namespace SamModOrganizer
 
         /// <summary>
         /// Ctrl+F jumps to the search box. Space and Enter toggle the selected row, except while
-        /// typing in the search or preset name boxes, so those keys still work there. When no row
-        /// toggles, Enter falls through to the OK button as AcceptButton.
+        /// typing in the search, preset name or collection link boxes, so those keys still work
+        /// there. When no row toggles, Enter falls through to the OK button as AcceptButton.
         /// </summary>
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
@@ -593,7 +593,7 @@ namespace SamModOrganizer
             if (keyData == Keys.Space || keyData == Keys.Enter)
             {
                 var active = this.ActiveControl;
-                if (active == _txtSearch || active == _txtPresetName)
+                if (active == _txtSearch || active == _txtPresetName || active == _txtCollectionLink)
                     return base.ProcessCmdKey(ref msg, keyData);
 
                 if (ToggleSelectedMod())

@@ -28,6 +28,18 @@ namespace SamModOrganizer.Tests
         });
 
         [Fact]
+        public void SpaceInTheCollectionLinkBox_LeavesTheTicksAlone() => TestUi.OnUiThread(() =>
+        {
+            var (form, _) = MakeEditor("My preset");
+            var grid = TestUi.Get<DataGridView>(form, "_grid");
+            grid.Rows[0].Selected = true;
+            form.ActiveControl = TestUi.Get<TextBox>(form, "_txtCollectionLink");
+            TestUi.Call(form, "ProcessCmdKey", new Message(), Keys.Space);
+            Assert.Equal(new[] { true, false, true }, grid.Rows.Cast<DataGridViewRow>().Select(r => (bool)r.Cells["Enable"].Value));
+            form.Dispose();
+        });
+
+        [Fact]
         public void Ok_WithEmptyName_SavesNothingAndStaysOpen() => TestUi.OnUiThread(() =>
         {
             var (form, folder) = MakeEditor("  ");

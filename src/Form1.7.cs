@@ -564,7 +564,6 @@ namespace SamModOrganizer
             }
         }
 
-        // Show the preview image of the selected mod row
         /// <summary>
         /// Empties the preview. An image that belongs to the preview cache is only detached; the
         /// cache disposes it on eviction. Any other image is disposed here.
@@ -583,6 +582,7 @@ namespace SamModOrganizer
 
         private void ClearPreviewUI() => ClearPreviewImage();
 
+        // Show the preview image of the selected mod row
         private void UpdatePreviewForSelectedRow()
         {
             if (pictureBox == null || dataGridView == null) return;

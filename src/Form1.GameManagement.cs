@@ -331,10 +331,6 @@ namespace SamModOrganizer
         }
 
         /// <summary>
-        /// All palette fields are set before any control is painted, because ApplyGridTheme and the
-        /// button and scroll helpers read them.
-        /// </summary>
-        /// <summary>
         /// Flat buttons in the theme's colours, as the Run Editor button has when its editor is found.
         /// </summary>
         private void ApplyButtonTheme(Button button)
@@ -349,6 +345,10 @@ namespace SamModOrganizer
             button.FlatAppearance.BorderColor = _accentColor;
         }
 
+        /// <summary>
+        /// All palette fields are set before any control is painted, because ApplyGridTheme and the
+        /// button and scroll helpers read them.
+        /// </summary>
         private void ApplyTheme(bool dark)
         {
             _darkTheme = dark;

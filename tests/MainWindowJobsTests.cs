@@ -103,8 +103,9 @@ namespace SamModOrganizer.Tests
                 ContextMenuStrip RightClick()
                 {
                     w.Raise(w.Grid, "OnCellMouseDown", new DataGridViewCellMouseEventArgs(w.Grid.Columns["ModName"].Index, row.Index, 5, 5, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0)));
-                    Assert.True(w.Field<ContextMenuStrip>("_gridCopyContextMenu").Visible);
-                    return w.Field<ContextMenuStrip>("_gridCopyContextMenu");
+                    var strip = w.Field<ContextMenuStrip>("_gridCopyContextMenu");
+                    Assert.True(strip.Visible);
+                    return strip;
                 }
                 void RightClickThen(string item)
                 {

@@ -221,6 +221,7 @@ namespace SamModOrganizer
 
             _grid.CellValueChanged += Grid_CellValueChanged;
             _grid.CurrentCellDirtyStateChanged += Grid_CurrentCellDirtyStateChanged;
+            _grid.CellContentClick += Grid_CellContentClick;
             _grid.CellClick += Grid_CellClick;
             _grid.CellPainting += Grid_CellPainting;
             _grid.SortCompare += Grid_SortCompare;
@@ -1051,12 +1052,29 @@ namespace SamModOrganizer
 
         /// <summary>
         /// Commits a checkbox click at once so CellValueChanged fires on the click itself rather
-        /// than only when the cell loses focus.
+        /// than only when the cell loses focus. Mono never raises this event; there
+        /// Grid_CellContentClick commits the click.
         /// </summary>
         private void Grid_CurrentCellDirtyStateChanged(object? sender, System.EventArgs e)
         {
             if (_grid.IsCurrentCellDirty)
                 _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+        }
+
+        /// <summary>
+        /// Commits a click on an Enable box once it has toggled, for Mono, where a click left
+        /// pending would only be committed by the next mouse press. On Windows the click is already
+        /// committed by then, and there is nothing left to commit. Mono repaints the grid between
+        /// press and release, and does not repaint the header count or the row colours that the
+        /// commit changes, so the grid is repainted here.
+        /// </summary>
+        private void Grid_CellContentClick(object? sender, DataGridViewCellEventArgs e)
+        {
+            if (e.RowIndex < 0 || e.ColumnIndex < 0 || _grid.Columns[e.ColumnIndex].Name != "Enable")
+                return;
+
+            _grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+            _grid.Invalidate();
         }
 
         /// <summary>

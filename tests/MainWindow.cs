@@ -104,11 +104,8 @@ namespace SamModOrganizer.Tests
         /// <summary>Presses and releases the left button in the middle of a cell, as the mouse does.</summary>
         public void MouseClickCell(string name, string column)
         {
-            var r = Grid.GetCellDisplayRectangle(Grid.Columns[column].Index, Row(name).Index, false);
-            var args = new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0);
-            Raise(Grid, "OnMouseDown", args);
-            Raise(Grid, "OnMouseClick", args);
-            Raise(Grid, "OnMouseUp", args);
+            TestUi.MouseClickCell(Grid, Grid.Columns[column].Index, Row(name).Index);
+            Pump(100);
         }
 
         /// <summary>Clicks a cell of the named mod's row.</summary>

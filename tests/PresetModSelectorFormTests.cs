@@ -4,13 +4,13 @@ namespace SamModOrganizer.Tests
 {
     public class PresetModSelectorFormTests
     {
-        private static (PresetModSelectorForm form, string folder) MakeEditor(string presetName)
+        private static (PresetModSelectorForm form, string folder) MakeEditor(string presetName, string[] ticked = null)
         {
             string folder = Path.Combine(TestUi.TempDir(), "Presets", "Fusion");
             var form = new PresetModSelectorForm(folder, new HashSet<string> { "1", "2", "3" });
             form.SetModsWithIds(
                 new[] { ("Alpha", "1"), ("Beta", "2"), ("Gamma", "3") },
-                new[] { "Alpha", "Gamma" });
+                ticked ?? new[] { "Alpha", "Gamma" });
             TestUi.Get<TextBox>(form, "_txtPresetName").Text = presetName;
             form.Show();
             return (form, folder);
@@ -25,6 +25,25 @@ namespace SamModOrganizer.Tests
             string file = Path.Combine(folder, "My preset.txt");
             Assert.Equal(new[] { "Alpha", "Gamma" }, File.ReadAllLines(file));
             Assert.Equal(DialogResult.OK, form.DialogResult);
+        });
+
+        [Fact]
+        public void ClickOnAnEnableBox_ShowsItsTickAtOnce_AndOkSavesTheTicksShown() => TestUi.OnUiThread(() =>
+        {
+            var (form, folder) = MakeEditor("Clicks", new string[0]);
+            var grid = TestUi.Get<DataGridView>(form, "_grid");
+            int enable = grid.Columns["Enable"].Index;
+
+            TestUi.MouseClickCell(grid, enable, 0);
+            Assert.True((bool)grid.Rows[0].Cells[enable].Value);
+            Assert.Equal("Enable (1)", grid.Columns[enable].HeaderText);
+
+            TestUi.MouseClickCell(grid, enable, 1);
+            Assert.True((bool)grid.Rows[0].Cells[enable].Value);
+            Assert.Equal("Enable (2)", grid.Columns[enable].HeaderText);
+
+            TestUi.AnswerMessageBoxes(() => TestUi.Get<Button>(form, "_btnOk").PerformClick());
+            Assert.Equal(new[] { "Alpha", "Beta" }, File.ReadAllLines(Path.Combine(folder, "Clicks.txt")));
         });
 
         [Fact]

@@ -63,6 +63,15 @@ namespace SamModOrganizer.Tests
             return m.Invoke(target, args);
         }
 
+        /// <summary>Presses and releases the left button in the middle of a grid cell, as the mouse does.</summary>
+        public static void MouseClickCell(DataGridView grid, int column, int row)
+        {
+            var r = grid.GetCellDisplayRectangle(column, row, false);
+            var args = new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0);
+            foreach (string onMethod in new[] { "OnMouseDown", "OnMouseClick", "OnMouseUp" })
+                Call(grid, onMethod, args);
+        }
+
         /// <summary>
         /// Points the Steam registry value (Mono keeps it under $HOME/.mono/registry) at a folder
         /// and puts the old value back when disposed.

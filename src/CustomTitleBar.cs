@@ -16,6 +16,7 @@ namespace SamModOrganizer
         private bool _darkTheme;
         private Color _accentColor = Color.DeepSkyBlue;
         private bool _dragging;
+        private Font _titleFont;
 
         [DllImport("user32.dll")]
         private static extern bool ReleaseCapture();
@@ -55,6 +56,8 @@ namespace SamModOrganizer
                 // Releasing capture and posting a left-button-down on the caption area hands the drag
                 // to the system's own window-move loop, which returns when the button is released.
                 SendMessage(_owner.Handle, WM_NCLBUTTONDOWN, HTCAPTION, 0);
+                // That loop takes the release itself, so no MouseUp follows: the drop is handled here.
+                TitleBar_MouseUp(this, e);
             }
             catch (DllNotFoundException)
             {
@@ -231,8 +234,8 @@ namespace SamModOrganizer
             if (_lblTitle != null)
             {
                 _lblTitle.ForeColor = tf;
-                // A new Font is assigned on every theme change.
-                _lblTitle.Font = new Font("Segoe UI", 9f, FontStyle.Regular);
+                // One Font is made on the first theme change and kept for the later ones.
+                _lblTitle.Font = _titleFont ??= new Font("Segoe UI", 9f, FontStyle.Regular);
             }
 
             // Style caption buttons based on theme

@@ -202,6 +202,13 @@ namespace SamModOrganizer
             }
         }
 
+        protected override void OnMouseCaptureChanged(EventArgs e)
+        {
+            base.OnMouseCaptureChanged(e);
+            // Capture taken away mid-drag (another window) ends the drag, as no release follows.
+            if (!Capture) _dragging = false;
+        }
+
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);

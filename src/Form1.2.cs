@@ -39,10 +39,9 @@ namespace SamModOrganizer
                     if (line.Length == 0)
                         continue;
 
-                    // Only the first '|' splits the line, so a classic key of the form folder|txt
-                    // is read back wrong: the key becomes the folder part and the rest fails to
-                    // parse as a date and is skipped.
-                    int sep = line.IndexOf('|');
+                    // The last '|' splits the line, so a classic key of the form folder|txt keeps
+                    // its own '|'; a date holds none.
+                    int sep = line.LastIndexOf('|');
                     // A separator at position 0 means an empty key, so such lines are skipped
                     // along with lines that have no separator.
                     if (sep <= 0)
@@ -195,15 +194,17 @@ namespace SamModOrganizer
                         candidates.Add(f);
                 }
 
-                // name contains base name
-                foreach (var f in allGro)
+                // name contains base name, only when no file has the exact name
+                if (candidates.Count == 0)
                 {
-                    string nameNoExt = Path.GetFileNameWithoutExtension(f);
-                    // Every name that equals groBase also contains it, and so does every longer
-                    // name. The newest file among these wins, not the closest name match. For
-                    // example, "Mod.gro" loses to a newer "Mod_Extra.gro".
-                    if (nameNoExt.IndexOf(groBase, StringComparison.OrdinalIgnoreCase) >= 0)
-                        candidates.Add(f);
+                    foreach (var f in allGro)
+                    {
+                        string nameNoExt = Path.GetFileNameWithoutExtension(f);
+                        // The newest file among these wins, not the closest name match. For
+                        // example, "Mod_Old.gro" loses to a newer "Mod_Extra.gro".
+                        if (nameNoExt.IndexOf(groBase, StringComparison.OrdinalIgnoreCase) >= 0)
+                            candidates.Add(f);
+                    }
                 }
 
                 // With no match at all, the newest .gro in the folder is used, even if it belongs
@@ -280,9 +281,8 @@ namespace SamModOrganizer
                 }
             }
 
-            // The folder scan runs only when no name-based candidate was produced. If candidates
-            // exist but none exists on disk, the result is null and the folder is not scanned.
-            if (candidates.Count == 0 && Directory.Exists(folderPath))
+            // The folder scan runs only when no name-based candidate exists on disk.
+            if (!candidates.Any(File.Exists) && Directory.Exists(folderPath))
             {
                 try
                 {
@@ -1029,9 +1029,9 @@ namespace SamModOrganizer
                     if (line.Length == 0)
                         continue;
 
-                    int sep = line.IndexOf('|');
-                    // The same parse rules apply as for the dates file. Only the first '|' splits
-                    // the line, so a folder|txt key again loses its txt part.
+                    int sep = line.LastIndexOf('|');
+                    // The same parse rules apply as for the dates file. The last '|' splits the
+                    // line, so a folder|txt key keeps its txt part.
                     if (sep <= 0)
                         continue;
 
@@ -1114,8 +1114,8 @@ namespace SamModOrganizer
             if (folder.Length == 0 && txt.Length == 0)
                 return string.Empty;
 
-            // A fallback key contains '|', which clashes with the separator in the dates and tags
-            // files.
+            // A fallback key contains '|'; the dates and tags files split a line at its last '|',
+            // so the key reads back whole.
             return folder + "|" + txt;
         }
 

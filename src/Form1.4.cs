@@ -606,8 +606,9 @@ namespace SamModOrganizer
                     // The old bitmap is disposed only when it differs from the new one, so the
                     // image now shown is never disposed.
                     var oldInfoImage = infoIcon.Image;
-                    var iconInfo = SamModOrganizer.Properties.Resources.infoicon;
-                    infoIcon.Image = iconInfo.ToBitmap();
+                    // Each read of the resource is a new Icon, freed once its bitmap is made.
+                    using (var iconInfo = SamModOrganizer.Properties.Resources.infoicon)
+                        infoIcon.Image = iconInfo.ToBitmap();
                     if (oldInfoImage != null && !ReferenceEquals(oldInfoImage, infoIcon.Image))
                         SafeDispose(oldInfoImage, "ForceReloadIcons: disposing old info icon");
                 }
@@ -617,10 +618,10 @@ namespace SamModOrganizer
                     var oldSunImage = sunIcon.Image;
                     // The sun image follows _darkTheme, so a reload also refreshes the icon after
                     // a theme change.
-                    var sunIconRes = _darkTheme ? 
+                    using (var sunIconRes = _darkTheme ? 
                         SamModOrganizer.Properties.Resources.SunD : 
-                        SamModOrganizer.Properties.Resources.SunN;
-                    sunIcon.Image = sunIconRes.ToBitmap();
+                        SamModOrganizer.Properties.Resources.SunN)
+                        sunIcon.Image = sunIconRes.ToBitmap();
                     if (oldSunImage != null && !ReferenceEquals(oldSunImage, sunIcon.Image))
                         SafeDispose(oldSunImage, "ForceReloadIcons: disposing old sun icon");
                 }

@@ -627,11 +627,8 @@ namespace SamModOrganizer {
 
             Size textSz;
             using (var g = dataGridView.CreateGraphics()) {
-                // The text is measured as a single line even though the header text contains a
-                // line break. The measured box can therefore differ from the wrapped two-line text
-                // drawn in the header.
-                var tfHdr = TextFormatFlags.SingleLine
-                          | TextFormatFlags.NoPrefix
+                // The header text holds a line break, so it is measured on two lines, as drawn.
+                var tfHdr = TextFormatFlags.NoPrefix
                           | TextFormatFlags.NoPadding;
                 textSz = TextRenderer.MeasureText(g, text, hdrFont, new Size(int.MaxValue, int.MaxValue), tfHdr);
             }

@@ -28,8 +28,8 @@ namespace SamModOrganizer
             LoadTagsForCurrentGame();
             LoadDatesForCurrentGame();
 
-            // The list is cleared before LoadMods. If loading fails, the method returns with an
-            // empty list while the grid still shows the previous rows.
+            // The list is cleared before LoadMods. If loading fails, the grid is cleared too, so it
+            // shows no rows the list no longer holds.
             _classicMods.Clear();
 
             List<ModEntry> entries;
@@ -39,6 +39,7 @@ namespace SamModOrganizer
             }
             catch (Exception ex)
             {
+                dataGridView.Rows.Clear();
                 MessageBox.Show("Error loading classic mods:\n" + ex.Message);
                 return;
             }
@@ -646,10 +647,14 @@ namespace SamModOrganizer
                 return;
             }
 
-            // Any menu still open is closed and dropped, so only one game menu exists at a time.
+            // Any menu still open is closed and disposed with its item images, so only one game
+            // menu exists at a time.
             if (_gameSelectMenu != null)
             {
                 _gameSelectMenu.Close();
+                foreach (ToolStripItem oldItem in _gameSelectMenu.Items)
+                    oldItem.Image?.Dispose();
+                _gameSelectMenu.Dispose();
                 _gameSelectMenu = null;
             }
 

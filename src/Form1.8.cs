@@ -471,7 +471,7 @@ namespace SamModOrganizer
                int top = runButton.Top - infoIcon.Height - vMargin;
                infoIcon.Left = runButton.Right - infoIcon.Width;
                infoIcon.Top = top;
-               sunIcon.Left = infoIcon.Left - sunIcon.Width - HTTOP;
+               sunIcon.Left = infoIcon.Left - sunIcon.Width - hGap;
                sunIcon.Top = top;
                // Place version label on the same row
                if (lblVersion != null)
@@ -497,7 +497,7 @@ namespace SamModOrganizer
            /// <summary>
            /// The config holds the mods folder on line 1, the load path on line 2 and, optionally,
            /// the game exe on line 3. A file with fewer than 2 lines, or one that fails to read,
-           /// changes nothing.
+           /// changes nothing. A failure is written to the log.
            /// </summary>
            private void LoadOrCreateManualConfig(string cfgPath, string gameDisplayName,
                string tempWorkshopRelative, string exeRelative)
@@ -556,7 +556,10 @@ namespace SamModOrganizer
                            return;
                        }
                    }
-                   catch { }
+                   catch (Exception ex)
+                   {
+                       Log(ex, "LoadOrCreateManualConfig: failed");
+                   }
                }
            }
 

@@ -429,6 +429,8 @@ namespace SamModOrganizer
             currentDependencyRows.Clear();
             presetListBox.Items.Clear();
             UpdateAddonCountLabel(0, 0);
+            // An earlier load's result is now stale and won't hide the bar; a new load shows it again.
+            HideDepsProgressBar();
 
             if (dataGridView.SelectedRows.Count == 0)
             {

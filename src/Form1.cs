@@ -526,14 +526,16 @@ namespace SamModOrganizer
             btnRunEditor.FlatStyle = FlatStyle.Flat;
             btnRunEditor.UseVisualStyleBackColor = false;
 
-            // The available state sets no MouseOver/MouseDown colors, so the tinted ones from a
-            // previous missing state remain.
+            // The available state clears the MouseOver/MouseDown colors, so the tinted ones from a
+            // previous missing state do not remain.
             if (hasEditorExe)
                 {
                 btnRunEditor.BackColor = _buttonBack;
                 btnRunEditor.ForeColor = _buttonFore;
                 btnRunEditor.FlatAppearance.BorderSize = 1;
                 btnRunEditor.FlatAppearance.BorderColor = _accentColor;
+                btnRunEditor.FlatAppearance.MouseOverBackColor = Color.Empty;
+                btnRunEditor.FlatAppearance.MouseDownBackColor = Color.Empty;
                 }
             else
                 {

@@ -96,14 +96,14 @@ namespace SamModOrganizer
         }
 
         /// <summary>
-        /// Asks DWM for a dark title bar. Failures are ignored so older Windows versions keep the
-        /// default frame.
+        /// Asks DWM for a dark title bar, or for the default one again while the theme is light.
+        /// Failures are ignored so older Windows versions keep the default frame.
         /// </summary>
         private void EnableDarkTitleBar()
         {
             try
             {
-                int useImmersiveDarkMode = 1;
+                int useImmersiveDarkMode = _darkTheme ? 1 : 0;
                 DwmSetWindowAttribute(Handle, DWMWA_USE_IMMERSIVE_DARK_MODE, ref useImmersiveDarkMode, sizeof(int));
             }
             catch { }
@@ -346,7 +346,7 @@ namespace SamModOrganizer
                     availableMods[modName] = modName;
             }
 
-            var collectionForm = new CollectionModSelectorForm(availableMods, _installedModIds, _darkTheme);
+            using var collectionForm = new CollectionModSelectorForm(availableMods, _installedModIds, _darkTheme);
             
             await collectionForm.LoadCollectionAsync(collectionUrl);
             
@@ -495,7 +495,7 @@ namespace SamModOrganizer
                 }
             }
 
-            if (_darkTheme && IsHandleCreated)
+            if (IsHandleCreated)
             {
                 EnableDarkTitleBar();
             }
@@ -1379,9 +1379,13 @@ namespace SamModOrganizer
 
                 string filePath = Path.Combine(_presetsFolder, $"{safeName}.txt");
 
-                // When an edited preset is renamed, the old file is deleted before the new one is
-                // written; if the write then fails, the old file is already gone. A failed delete
-                // is ignored and leaves both files on disk.
+                // The file holds one enabled mod name per line; readers trim each line and skip
+                // blank ones. An existing file with the same name is overwritten without asking.
+                File.WriteAllLines(filePath, enabledMods);
+
+                // When an edited preset is renamed, the old file is deleted only after the new one
+                // is written, so a failed write keeps it. A failed delete is ignored and leaves
+                // both files on disk.
                 if (_isEditMode && !string.IsNullOrEmpty(_editingPresetPath) &&
                     !filePath.Equals(_editingPresetPath, StringComparison.OrdinalIgnoreCase))
                 {
@@ -1392,10 +1396,6 @@ namespace SamModOrganizer
                     }
                     catch { }
                 }
-
-                // The file holds one enabled mod name per line; readers trim each line and skip
-                // blank ones. An existing file with the same name is overwritten without asking.
-                File.WriteAllLines(filePath, enabledMods);
 
                 CreatedPresetPath = filePath;
 

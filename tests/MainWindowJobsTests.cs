@@ -141,6 +141,19 @@ namespace SamModOrganizer.Tests
                 RightClickThen("Clear tags");
                 Assert.Equal("", row.Cells["Tags"].Value);
             }
+
+            // A classic mod outside a Workshop item folder is keyed by its folder and txt: its tags too come back on a reload.
+            using (var w = new MainWindow("BFE", apps =>
+            {
+                TestUi.Put(Path.Combine(apps, "workshop", "content", "41070", "Manual", "pack.gro"));
+                TestUi.Put(Path.Combine(apps, "workshop", "content", "41070", "Manual", "pack.txt"), "pack#Manual Pack#");
+            }))
+            {
+                w.Raise(w.Grid, "OnCellMouseDown", new DataGridViewCellMouseEventArgs(w.Grid.Columns["ModName"].Index, w.Row("Manual Pack").Index, 5, 5, new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0)));
+                w.ClickMenuItem("_gridCopyContextMenu", "Tag: maps");
+                w.Field<Button>("btnRefreshMods").PerformClick();
+                Assert.Equal("maps", w.Row("Manual Pack").Cells["Tags"].Value);
+            }
         });
     }
 }

@@ -55,7 +55,8 @@ namespace SamModOrganizer.Tests
         [Fact]
         public void Addons_ListedFromTheWorkshop_DoubleClicksAndEnableDisableAddons() => TestUi.OnUiThread(() =>
         {
-            using (var w = new MainWindow())
+            // Big Weapon Pack, listed before Weapon Pack, holds the addon's name but is not the addon.
+            using (var w = new MainWindow(beforeStart: apps => TestUi.Put(Path.Combine(apps, "workshop", "content", "564310", "1004", "zz1004.txt"), "zz1004#Big Weapon Pack#")))
             {
                 w.Select("Big Arena");
                 var list = w.Field<ListBox>("presetListBox");

@@ -16,7 +16,8 @@ namespace SamModOrganizer
         private bool _darkTheme;
         private Color _accentColor = Color.DeepSkyBlue;
         private bool _dragging;
-        private Font _titleFont;
+        // One title Font for the bar's life, so a theme change makes no new one.
+        private readonly Font _titleFont = new Font("Segoe UI", 9f, FontStyle.Regular);
 
         [DllImport("user32.dll")]
         private static extern bool ReleaseCapture();
@@ -234,8 +235,7 @@ namespace SamModOrganizer
             if (_lblTitle != null)
             {
                 _lblTitle.ForeColor = tf;
-                // One Font is made on the first theme change and kept for the later ones.
-                _lblTitle.Font = _titleFont ??= new Font("Segoe UI", 9f, FontStyle.Regular);
+                _lblTitle.Font = _titleFont;
             }
 
             // Style caption buttons based on theme

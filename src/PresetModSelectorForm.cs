@@ -346,16 +346,17 @@ namespace SamModOrganizer
                     availableMods[modName] = modName;
             }
 
-            using var collectionForm = new CollectionModSelectorForm(availableMods, _installedModIds, _darkTheme);
-            
-            await collectionForm.LoadCollectionAsync(collectionUrl);
-            
-            if (collectionForm.ShowDialog(this) == DialogResult.OK)
+            using (var collectionForm = new CollectionModSelectorForm(availableMods, _installedModIds, _darkTheme))
             {
-                var selectedMods = collectionForm.GetSelectedMods();
-                if (selectedMods.Count > 0)
+                await collectionForm.LoadCollectionAsync(collectionUrl);
+
+                if (collectionForm.ShowDialog(this) == DialogResult.OK)
                 {
-                    SetSelectedModsFromCollection(selectedMods);
+                    var selectedMods = collectionForm.GetSelectedMods();
+                    if (selectedMods.Count > 0)
+                    {
+                        SetSelectedModsFromCollection(selectedMods);
+                    }
                 }
             }
         }

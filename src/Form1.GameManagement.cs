@@ -202,7 +202,7 @@ namespace SamModOrganizer
                     return;
 
                 // Only reinterpret hits that landed in the client area
-                if ((int)m.Result == 1)
+                if ((int)m.Result == HTCLIENT)
                 {
                     Point cursor = PointToClient(Cursor.Position);
 
@@ -214,9 +214,9 @@ namespace SamModOrganizer
                         Rectangle titleBounds = _titleBar.Bounds;
                         if (cursor.Y >= titleBounds.Top && cursor.Y < titleBounds.Bottom)
                         {
-                            // Returning 2 makes Windows treat the custom title bar as the caption,
-                            // so dragging moves the window and double-clicking maximizes it.
-                            m.Result = (IntPtr)2;
+                            // Returning HTCAPTION makes Windows treat the custom title bar as the
+                            // caption, so dragging moves the window and double-clicking maximizes it.
+                            m.Result = (IntPtr)HTCAPTION;
                             return;
                         }
                     }
@@ -234,9 +234,9 @@ namespace SamModOrganizer
                     if (left && top)
                         m.Result = (IntPtr)HTTOPLEFT;
                     else if (right && top)
-                        m.Result = (IntPtr)14;
+                        m.Result = (IntPtr)HTTOPRIGHT;
                     else if (left && bottom)
-                        m.Result = (IntPtr)16;
+                        m.Result = (IntPtr)HTBOTTOMLEFT;
                     else if (right && bottom)
                         m.Result = (IntPtr)HTBOTTOMRIGHT;
                     else if (left)
@@ -366,11 +366,11 @@ namespace SamModOrganizer
             _listBack = dark ? Color.FromArgb(18, 22, 30) : Color.FromArgb(218, 222, 236);
             _listFore = _gridFore;
             _accentColor = dark ? Color.FromArgb(0, 210, 190) : Color.FromArgb(0, 170, 190);
-            _accentSoftColor = dark ? Color.FromArgb(120, 100, 220) : Color.FromArgb(190, BOTTOM_BUTTON_PREFERRED_WIDTH, 240);
+            _accentSoftColor = dark ? Color.FromArgb(120, 100, 220) : Color.FromArgb(190, 160, 240);
             _rowBack1 = dark ? Color.FromArgb(20, 24, 32) : Color.FromArgb(232, 236, 248);
             _rowBack2 = dark ? Color.FromArgb(16, 20, 28) : Color.FromArgb(224, 228, 242);
             _rowBorderColor = dark ? Color.FromArgb(35, 42, 60) : Color.FromArgb(190, 196, 210);
-            _selectionBack = dark ? Color.FromArgb(35, 90, BOTTOM_BUTTON_MIN_WIDTH) : Color.FromArgb(205, 218, 244);
+            _selectionBack = dark ? Color.FromArgb(35, 90, 110) : Color.FromArgb(205, 218, 244);
             _selectionFore = dark ? Color.White : Color.Black;
 
             this.BackColor = _formBack;
@@ -519,7 +519,7 @@ namespace SamModOrganizer
             if (lblVersion != null)
             {
                 lblVersion.BackColor = _formBack;
-                lblVersion.ForeColor = dark ? Color.FromArgb(BOTTOM_BUTTON_PREFERRED_WIDTH, 210, 225) : Color.FromArgb(55, 60, 70);
+                lblVersion.ForeColor = dark ? Color.FromArgb(160, 210, 225) : Color.FromArgb(55, 60, 70);
             }
 
             // Positioning and layout run after theming so they are measured against the controls'
@@ -554,11 +554,11 @@ namespace SamModOrganizer
             try
             {
                 // ShowScrollBar needs a real window handle, so nothing is done until the list box
-                // has created one. The value 1 selects the vertical bar.
+                // has created one.
                 if (presetListBox != null && presetListBox.IsHandleCreated)
                 {
                     // Hide the vertical system scroll bar
-                    ShowScrollBar(presetListBox.Handle, 1, false);
+                    ShowScrollBar(presetListBox.Handle, SB_VERT, false);
                 }
             }
             catch (InvalidOperationException ex)

@@ -37,14 +37,14 @@ namespace SamModOrganizer {
 
             // The icon is drawn into a 16x16 bitmap inset by 1px, giving a 14x14 image with a
             // transparent border.
-            var bmp = new Bitmap(16, 16);
+            var bmp = new Bitmap(GAME_ICON_SIZE, GAME_ICON_SIZE);
             using (var g = Graphics.FromImage(bmp)) {
                 g.Clear(Color.Transparent);
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 
 
                 int pad = 1;
-                var rect = new Rectangle(pad, pad, 16 - 2 * pad, 16 - 2 * pad);
+                var rect = new Rectangle(pad, pad, GAME_ICON_SIZE - 2 * pad, GAME_ICON_SIZE - 2 * pad);
                 g.DrawIcon(ic, rect);
             }
             return bmp;

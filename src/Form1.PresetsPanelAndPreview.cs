@@ -716,7 +716,7 @@ namespace SamModOrganizer
                 }
                 // The rendered 270x270 image is shared by the cache and the PictureBox. It is not
                 // disposed in finally; only src, the full-size clone, is released there.
-                var rendered = RenderPreviewToBox(src, 270, 270);
+                var rendered = RenderPreviewToBox(src, PREVIEW_W, PREVIEW_H);
                 // Cache rendered preview
                 AddCachedPreview(imagePath, rendered);
                 pictureBox.SizeMode = PictureBoxSizeMode.CenterImage;

@@ -552,19 +552,17 @@ namespace SamModOrganizer
 
                 int iw = icon?.Width ?? 0;
                 int ih = icon?.Height ?? 0;
-                const int gap = 6;
                 // The 6 px gap is used only when both an icon and a tag are drawn. With just one
                 // of them, the content is centered without a gap.
-                int gapBetween = (icon != null && !string.IsNullOrEmpty(tag)) ? gap : 0;
+                int gapBetween = (icon != null && !string.IsNullOrEmpty(tag)) ? SWITCH_GAME_ICON_TEXT_GAP : 0;
                 int contentW = iw + gapBetween + textSize.Width;
                 int contentH = Math.Max(ih, textSize.Height);
                 // Center the group, shifted 7 px to the left.
-                int groupLeft = (b.ClientSize.Width - contentW) / 2 + -7;
+                int groupLeft = (b.ClientSize.Width - contentW) / 2 + SWITCH_GAME_CONTENT_OFFSET_X;
                 int groupTop = (b.ClientSize.Height - contentH) / 2;
 
                 int iconX = groupLeft;
-                int imageYOffset = 0;
-                int iconY = groupTop + (contentH - ih) / 2 + imageYOffset;
+                int iconY = groupTop + (contentH - ih) / 2 + SWITCH_GAME_ICON_OFFSET_Y;
                 int textX = groupLeft + iw + gapBetween;
                 int textY = groupTop + (contentH - textSize.Height) / 2;
 

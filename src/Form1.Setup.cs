@@ -160,7 +160,7 @@ namespace SamModOrganizer
             {
                 pictureBox.Anchor = AnchorStyles.Top | AnchorStyles.Right;
                 pictureBox.BorderStyle = BorderStyle.FixedSingle;
-                pictureBox.Size = new Size(270, 270);
+                pictureBox.Size = new Size(PREVIEW_W, PREVIEW_H);
                 pictureBox.SizeMode = PictureBoxSizeMode.Zoom;
                 pictureBox.BackColor = _gridBack;
             }
@@ -362,7 +362,7 @@ namespace SamModOrganizer
             
             lblVersion = new Label();
             lblVersion.AutoSize = true;
-            lblVersion.Text = "Version 5.0";
+            lblVersion.Text = "Version " + CURRENT_VERSION;
             lblVersion.Font = new Font("Segoe UI", 8.25F, FontStyle.Bold);
             lblVersion.TextAlign = ContentAlignment.MiddleCenter;
             lblVersion.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;

@@ -386,8 +386,6 @@ namespace SamModOrganizer
             string text = _switchGameDisplayText ?? "";
             Image img = _switchGameDisplayImage;
 
-            int spacing = 6;
-
             // Стандартный цвет текста; для disabled — серый
             Color foreColor = btn.Enabled ? btn.ForeColor : SystemColors.GrayText;
 
@@ -420,7 +418,7 @@ namespace SamModOrganizer
                     }
                 }
 
-            int totalW = imgW + ((imgW > 0 && text.Length > 0) ? spacing : 0) + (text.Length > 0 ? textSize.Width : 0);
+            int totalW = imgW + ((imgW > 0 && text.Length > 0) ? SWITCH_GAME_ICON_TEXT_GAP : 0) + (text.Length > 0 ? textSize.Width : 0);
             // If the content is wider than the button, startX goes negative and the content is
             // clipped evenly on both sides.
             int startX = (btn.ClientSize.Width - totalW) / 2;
@@ -431,7 +429,7 @@ namespace SamModOrganizer
                 {
                 var imgRect = new Rectangle(startX, centerY - imgH / 2, imgW, imgH);
                 e.Graphics.DrawImage(img, imgRect);
-                startX += imgW + ((text.Length > 0) ? spacing : 0);
+                startX += imgW + ((text.Length > 0) ? SWITCH_GAME_ICON_TEXT_GAP : 0);
                 }
 
             // Рисуем текст
@@ -589,11 +587,9 @@ namespace SamModOrganizer
                 return;
 
             int gap = 8;
-            // The bottom margin is the value of HTTOP, 12 px, and the right inset is the value of
-            // DWMWA_USE_IMMERSIVE_DARK_MODE, 20 px.
-            int bottomMargin = HTTOP;
+            int bottomMargin = 12;
             int buttonY = ClientSize.Height - runButton.Height - bottomMargin;
-            int rightInset = DWMWA_USE_IMMERSIVE_DARK_MODE;
+            int rightInset = 20;
             int availableWidth = ClientSize.Width - rightInset;
 
             int startX = 8;

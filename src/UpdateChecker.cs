@@ -41,7 +41,7 @@ namespace SamModOrganizer
                 string skipVersion = File.Exists(SKIP_VERSION_FILE) ? File.ReadAllText(SKIP_VERSION_FILE).Trim() : null;
 
                 // SMO_RELEASE_URL points the check at another release server (a local stand-in).
-                string url = Environment.GetEnvironmentVariable("SMO_RELEASE_URL") ?? $"https://api.github.com/repos/eltavo/Multi-Mod-Manager-Serious-Sam-/releases/latest";
+                string url = Environment.GetEnvironmentVariable("SMO_RELEASE_URL") ?? $"https://api.github.com/repos/{GITHUB_REPO_OWNER}/{GITHUB_REPO_NAME}/releases/latest";
                 var response = await _http.GetAsync(url);
 
                 if (!response.IsSuccessStatusCode)

@@ -215,7 +215,7 @@ namespace SamModOrganizer
         /// <summary>
         /// Enables every row except locked ones, which are forced off.
         /// </summary>
-        private void button2_Click(object sender, EventArgs e)
+        private void BtnEnableAll_Click(object sender, EventArgs e)
         {
             if (dataGridView == null)
                 return;
@@ -258,7 +258,7 @@ namespace SamModOrganizer
         /// <summary>
         /// Disables every row except LOCK IN rows, which are forced on.
         /// </summary>
-        private void button3_Click(object sender, EventArgs e)
+        private void BtnDisableAll_Click(object sender, EventArgs e)
         {
             _bulkUpdate = true;
             try
@@ -295,17 +295,17 @@ namespace SamModOrganizer
             UpdateGameInfoText();
         }
 
-        private void textBox1_TextChanged(object sender, EventArgs e)
+        private void TxtSearch_TextChanged(object sender, EventArgs e)
         {
             ApplyFilters();
         }
 
-        private void button5_Click(object sender, EventArgs e)
+        private void BtnClearSearch_Click(object sender, EventArgs e)
         {
-            if (textBox1 == null)
+            if (txtSearch == null)
                 return;
-            textBox1.Text = string.Empty;
-            textBox1.Focus();
+            txtSearch.Text = string.Empty;
+            txtSearch.Focus();
             ApplyFilters();
         }
         #endregion
@@ -886,7 +886,7 @@ namespace SamModOrganizer
             // Lazily creates the dependency list's horizontal scrollbar. Its range is the widest
             // item plus padding, minus the list's client width. Example: widest 500 + 32 = 532 and
             // client width 400 give a maximum offset of 132.
-            if (presetListBox == null)
+            if (addonListBox == null)
                 return;
 
             if (_depsHScroll == null)
@@ -905,17 +905,17 @@ namespace SamModOrganizer
             }
 
             int max = 0;
-            foreach (object itemObj in presetListBox.Items)
+            foreach (object itemObj in addonListBox.Items)
             {
                 if (itemObj == null)
                     continue;
-                Size sz = TextRenderer.MeasureText(itemObj.ToString(), presetListBox.Font);
+                Size sz = TextRenderer.MeasureText(itemObj.ToString(), addonListBox.Font);
                 if (sz.Width > max) max = sz.Width;
             }
             // Extra padding so the end of the longest item stays visible.
             max += 32;
 
-            int listClientW = presetListBox.ClientSize.Width;
+            int listClientW = addonListBox.ClientSize.Width;
             int maxOffset = Math.Max(0, max - listClientW);
 
             _depsMaxOffset = maxOffset;
@@ -930,7 +930,7 @@ namespace SamModOrganizer
                 _depsHScroll.Value = 0;
                 _depsHScroll.Visible = false;
                 _depsHScroll.Enabled = false;
-                presetListBox.Invalidate();
+                addonListBox.Invalidate();
                 return;
             }
 
@@ -957,15 +957,15 @@ namespace SamModOrganizer
             _depsHScroll.Enabled = true;
 
             LayoutDepsHorizontalScroll();
-            presetListBox.Invalidate();
+            addonListBox.Invalidate();
         }
 
         private void LayoutDepsHorizontalScroll()
         {
-            if (presetListBox == null || _depsHScroll == null)
+            if (addonListBox == null || _depsHScroll == null)
                 return;
 
-            Rectangle lb = presetListBox.Bounds;
+            Rectangle lb = addonListBox.Bounds;
             int barH = _depsHScroll.Height;
             // Placed 1 px below the list box, so the space under the list must stay free for it.
             _depsHScroll.Location = new Point(lb.Left, lb.Bottom + 1);
@@ -980,26 +980,26 @@ namespace SamModOrganizer
             if (_depsHScroll == null)
                 return;
             _depsHOffset = _depsHScroll.Value;
-            presetListBox.Invalidate();
+            addonListBox.Invalidate();
         }
 
         /// <summary>
         /// Owner-draws each item shifted left by _depsHOffset to simulate horizontal scrolling. A
         /// leading [MISSING], [OFF] or [ON] tag gets its own colour.
         /// </summary>
-        private void presetListBox_DrawItem(object sender, DrawItemEventArgs e)
+        private void addonListBox_DrawItem(object sender, DrawItemEventArgs e)
         {
-            if (e.Index < 0 || e.Index >= presetListBox.Items.Count)
+            if (e.Index < 0 || e.Index >= addonListBox.Items.Count)
                 return;
 
-            string text = presetListBox.Items[e.Index].ToString();
+            string text = addonListBox.Items[e.Index].ToString();
 
             e.DrawBackground();
 
             Rectangle bounds = e.Bounds;
             Point p = new Point(bounds.X - _depsHOffset, bounds.Y);
 
-            using (Brush textBrush = new SolidBrush(presetListBox.ForeColor))
+            using (Brush textBrush = new SolidBrush(addonListBox.ForeColor))
             using (Brush missingBrush = new SolidBrush(Color.Red))
             using (Brush disabledTextBrush = new SolidBrush(Color.FromArgb(210, 90, 90)))
             using (Brush onBrush = new SolidBrush(Color.LimeGreen))

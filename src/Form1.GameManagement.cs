@@ -377,11 +377,11 @@ namespace SamModOrganizer
 
             ApplyGridTheme();
 
-            if (textBox1 != null)
+            if (txtSearch != null)
             {
-                textBox1.BackColor = _editBack;
-                textBox1.ForeColor = _editFore;
-                textBox1.BorderStyle = BorderStyle.FixedSingle;
+                txtSearch.BackColor = _editBack;
+                txtSearch.ForeColor = _editFore;
+                txtSearch.BorderStyle = BorderStyle.FixedSingle;
             }
 
             // The preview background differs from the PictureBox colour in light theme: it follows
@@ -390,16 +390,16 @@ namespace SamModOrganizer
             if (pictureBox != null)
                 pictureBox.BackColor = _gridBack;
 
-            if (label1 != null)
+            if (lblModLoadPath != null)
             {
-                label1.BackColor = _formBack;
-                label1.ForeColor = _editFore;
+                lblModLoadPath.BackColor = _formBack;
+                lblModLoadPath.ForeColor = _editFore;
             }
 
-            if (label2 != null)
+            if (lblAddonMods != null)
             {
-                label2.BackColor = _formBack;
-                label2.ForeColor = _editFore;
+                lblAddonMods.BackColor = _formBack;
+                lblAddonMods.ForeColor = _editFore;
             }
 
             if (lblAddonCount != null)
@@ -409,9 +409,9 @@ namespace SamModOrganizer
                 lblAddonCount.Invalidate();
             }
 
-            ApplyButtonTheme(button2);
-            ApplyButtonTheme(button3);
-            ApplyButtonTheme(button5);
+            ApplyButtonTheme(btnEnableAll);
+            ApplyButtonTheme(btnDisableAll);
+            ApplyButtonTheme(btnClearSearch);
             ApplyButtonTheme(runButton);
             ApplyButtonTheme(btnRunEditor);
             // Visibility is updated right after the editor button is themed, before the layout is
@@ -436,11 +436,11 @@ namespace SamModOrganizer
                 tglEnableSelectedModWithAddons.Invalidate();
             }
 
-            if (presetListBox != null)
+            if (addonListBox != null)
             {
-                presetListBox.BackColor = _listBack;
-                presetListBox.ForeColor = _listFore;
-                presetListBox.BorderStyle = BorderStyle.FixedSingle;
+                addonListBox.BackColor = _listBack;
+                addonListBox.ForeColor = _listFore;
+                addonListBox.BorderStyle = BorderStyle.FixedSingle;
             }
 
             if (presetsPanel != null)
@@ -549,29 +549,29 @@ namespace SamModOrganizer
             SetWindowDarkTitleBar(_darkTheme);
         }
 
-        private void HidePresetSystemScroll()
+        private void HideAddonListSystemScroll()
         {
             try
             {
                 // ShowScrollBar needs a real window handle, so nothing is done until the list box
                 // has created one.
-                if (presetListBox != null && presetListBox.IsHandleCreated)
+                if (addonListBox != null && addonListBox.IsHandleCreated)
                 {
                     // Hide the vertical system scroll bar
-                    ShowScrollBar(presetListBox.Handle, SB_VERT, false);
+                    ShowScrollBar(addonListBox.Handle, SB_VERT, false);
                 }
             }
             catch (InvalidOperationException ex)
             {
-                Log(ex, "HidePresetSystemScroll: handle/state error");
+                Log(ex, "HideAddonListSystemScroll: handle/state error");
             }
             catch (Win32Exception ex)
             {
-                Log(ex, "HidePresetSystemScroll: Win32 error");
+                Log(ex, "HideAddonListSystemScroll: Win32 error");
             }
             catch (Exception ex)
             {
-                Log(ex, "HidePresetSystemScroll: unexpected error");
+                Log(ex, "HideAddonListSystemScroll: unexpected error");
             }
         }
 

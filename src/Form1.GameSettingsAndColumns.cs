@@ -98,7 +98,7 @@ namespace SamModOrganizer {
             UpdateGameInfoText();
 
 
-            if (textBox1 != null) textBox1.Text = string.Empty;
+            if (txtSearch != null) txtSearch.Text = string.Empty;
             ClearPreviewImage();
 
 
@@ -107,7 +107,7 @@ namespace SamModOrganizer {
             // are swallowed so the reload still runs.
             try {
                 currentDependencyRows.Clear();
-                if (presetListBox != null) presetListBox.Items.Clear();
+                if (addonListBox != null) addonListBox.Items.Clear();
                 UpdateAddonCountLabel(0, 0);
                 HideDepsProgressBar();
                 UpdateDepsHorizontalScroll();
@@ -340,7 +340,7 @@ namespace SamModOrganizer {
             modLoadPath = core.ModLoadPath;
             gameExePath = core.GameExePath;
 
-            if (label1 != null) label1.Text = modLoadPath ?? string.Empty;
+            if (lblModLoadPath != null) lblModLoadPath.Text = modLoadPath ?? string.Empty;
 
             // A placeholder row is shown when the mod folder is missing or contains no .gro files
             // at any depth. A failure while searching is treated the same as finding none.

@@ -119,18 +119,18 @@ namespace SamModOrganizer
                 Log(ex, "DisableAllFavorites: failed");
             }
         }
-        private void PresetListBox_MouseDoubleClick(object sender, MouseEventArgs e)
+        private void AddonListBox_MouseDoubleClick(object sender, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left) return;
-            if (!(presetListBox != null && presetListBox.Items != null) || presetListBox.Items.Count == 0) return;
+            if (!(addonListBox != null && addonListBox.Items != null) || addonListBox.Items.Count == 0) return;
 
-            int idx = presetListBox.IndexFromPoint(e.Location);
-            if (idx < 0 || idx >= presetListBox.Items.Count) return;
+            int idx = addonListBox.IndexFromPoint(e.Location);
+            if (idx < 0 || idx >= addonListBox.Items.Count) return;
 
             // Keep selection in sync (table highlight, etc.)
-            try { presetListBox.SelectedIndex = idx; } catch { }
+            try { addonListBox.SelectedIndex = idx; } catch { }
 
-            object item = presetListBox.Items[idx];
+            object item = addonListBox.Items[idx];
 
             if (item is AddonDepListItem dep)
             {
@@ -139,9 +139,9 @@ namespace SamModOrganizer
                 {
                     // The search filter is cleared first because a filtered-out row could not be
                     // selected or scrolled to.
-                    if (textBox1 != null && !string.IsNullOrEmpty(textBox1.Text))
+                    if (txtSearch != null && !string.IsNullOrEmpty(txtSearch.Text))
                     {
-                        textBox1.Text = string.Empty;
+                        txtSearch.Text = string.Empty;
                         ApplyFilters();
                     }
 
@@ -825,10 +825,10 @@ namespace SamModOrganizer
             // Ctrl+F focuses the search box
             if (keyData == (Keys.Control | Keys.F))
             {
-                if (textBox1 != null)
+                if (txtSearch != null)
                 {
-                    textBox1.Focus();
-                    try { textBox1.SelectAll(); } catch { }
+                    txtSearch.Focus();
+                    try { txtSearch.SelectAll(); } catch { }
                 }
 
                 return true;

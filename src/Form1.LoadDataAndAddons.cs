@@ -418,7 +418,7 @@ namespace SamModOrganizer
 
         private void UpdateDependenciesForSelectedRow(bool forceRefresh = false)
         {
-            if (presetListBox == null) return;
+            if (addonListBox == null) return;
 
             // Each call bumps the version so async dependency loads started for an earlier
             // selection can tell they are stale and drop their result; unchecked lets the counter
@@ -427,7 +427,7 @@ namespace SamModOrganizer
             int version = currentVersion;
 
             currentDependencyRows.Clear();
-            presetListBox.Items.Clear();
+            addonListBox.Items.Clear();
             UpdateAddonCountLabel(0, 0);
             // An earlier load's result is now stale and won't hide the bar; a new load shows it again.
             HideDepsProgressBar();
@@ -460,7 +460,7 @@ namespace SamModOrganizer
 
             if (!File.Exists(txtPath))
             {
-                presetListBox.Items.Add("(txt file not found)");
+                addonListBox.Items.Add("(txt file not found)");
                 UpdateDepsHorizontalScroll();
                 return;
             }
@@ -660,7 +660,7 @@ namespace SamModOrganizer
                         if (version != _depsVersion)
                             return;
 
-                        presetListBox.Items.Add(msg);
+                        addonListBox.Items.Add(msg);
                         UpdateDepsHorizontalScroll();
                         UpdateDepsVerticalScroll();
                         HideDepsProgressBar();
@@ -698,7 +698,7 @@ namespace SamModOrganizer
 
         private void SetupDepsVerticalScroll()
         {
-            if (presetListBox == null) return;
+            if (addonListBox == null) return;
 
             if (_depsVScroll == null)
             {
@@ -712,34 +712,34 @@ namespace SamModOrganizer
                 _depsVScroll.BringToFront();
             }
 
-            HidePresetSystemScroll();
+            HideAddonListSystemScroll();
 
-            presetListBox.MouseWheel -= PresetListBox_MouseWheel;
-            presetListBox.MouseWheel += PresetListBox_MouseWheel;
+            addonListBox.MouseWheel -= AddonListBox_MouseWheel;
+            addonListBox.MouseWheel += AddonListBox_MouseWheel;
 
             LayoutDepsVerticalScroll();
             UpdateDepsVerticalScroll();
         }
         private void LayoutDepsVerticalScroll()
         {
-            if (_depsVScroll == null || presetListBox == null)
+            if (_depsVScroll == null || addonListBox == null)
                 return;
 
-            Rectangle r = presetListBox.Bounds;
+            Rectangle r = addonListBox.Bounds;
             int barWidth = _depsVScroll.Width;
 
             _depsVScroll.Location = new Point(r.Right - barWidth, r.Top);
             _depsVScroll.Size = new Size(barWidth, r.Height);
             _depsVScroll.BringToFront();
-            HidePresetSystemScroll();
+            HideAddonListSystemScroll();
         }
 
         private void UpdateDepsVerticalScroll()
         {
-            if (_depsVScroll == null || presetListBox == null)
+            if (_depsVScroll == null || addonListBox == null)
                 return;
 
-            int totalItems = presetListBox.Items.Count;
+            int totalItems = addonListBox.Items.Count;
             if (totalItems <= 0)
             {
                 _depsVScroll.Minimum = 0;
@@ -752,8 +752,8 @@ namespace SamModOrganizer
 
             // Falls back to font height plus 2 when ItemHeight is 0, and at least one item is
             // visible, so the division never gets zero.
-            int itemHeight = presetListBox.ItemHeight > 0 ? presetListBox.ItemHeight : presetListBox.Font.Height + 2;
-            int visibleItems = Math.Max(1, presetListBox.ClientSize.Height / itemHeight);
+            int itemHeight = addonListBox.ItemHeight > 0 ? addonListBox.ItemHeight : addonListBox.Font.Height + 2;
+            int visibleItems = Math.Max(1, addonListBox.ClientSize.Height / itemHeight);
 
             // The scroll range ends where the last item reaches the bottom; for example, 20 items
             // with 8 visible give a maximum top index of 12.
@@ -762,7 +762,7 @@ namespace SamModOrganizer
             int currentTopIndex = 0;
             try
             {
-                currentTopIndex = presetListBox.TopIndex;
+                currentTopIndex = addonListBox.TopIndex;
             }
             catch
             {
@@ -785,7 +785,7 @@ namespace SamModOrganizer
             _depsVScroll.Enabled = needsScroll;
             _depsVScroll.Visible = needsScroll;
 
-            HidePresetSystemScroll();
+            HideAddonListSystemScroll();
         }
 
         private void DepsVScroll_ValueChanged(object sender, EventArgs e)
@@ -793,10 +793,10 @@ namespace SamModOrganizer
             if (_depsUpdatingVScrollFromList)
                 return;
 
-            if (presetListBox == null || presetListBox.Items.Count == 0)
+            if (addonListBox == null || addonListBox.Items.Count == 0)
                 return;
 
-            int totalItems = presetListBox.Items.Count;
+            int totalItems = addonListBox.Items.Count;
             // TopIndex is clamped to the item range; the list box itself limits how far it
             // actually scrolls.
             int clamped = Math.Max(0, Math.Min(totalItems - 1, _depsVScroll.Value));
@@ -804,7 +804,7 @@ namespace SamModOrganizer
             try
             {
                 _depsIgnoreVScroll = true;
-                presetListBox.TopIndex = clamped;
+                addonListBox.TopIndex = clamped;
             }
             catch
             {
@@ -815,9 +815,9 @@ namespace SamModOrganizer
             }
         }
 
-        private void PresetListBox_MouseWheel(object sender, MouseEventArgs e)
+        private void AddonListBox_MouseWheel(object sender, MouseEventArgs e)
         {
-            if (presetListBox == null || presetListBox.Items.Count == 0)
+            if (addonListBox == null || addonListBox.Items.Count == 0)
                 return;
 
             int wheelLines = SystemInformation.MouseWheelScrollLines;
@@ -831,15 +831,15 @@ namespace SamModOrganizer
             int currentTop = 0;
             try
             {
-                currentTop = presetListBox.TopIndex;
+                currentTop = addonListBox.TopIndex;
             }
             catch
             {
             }
 
-            int itemHeight = presetListBox.ItemHeight > 0 ? presetListBox.ItemHeight : presetListBox.Font.Height + 2;
-            int visibleItems = Math.Max(1, presetListBox.ClientSize.Height / itemHeight);
-            int maxTopIndex = Math.Max(0, presetListBox.Items.Count - visibleItems);
+            int itemHeight = addonListBox.ItemHeight > 0 ? addonListBox.ItemHeight : addonListBox.Font.Height + 2;
+            int visibleItems = Math.Max(1, addonListBox.ClientSize.Height / itemHeight);
+            int maxTopIndex = Math.Max(0, addonListBox.Items.Count - visibleItems);
 
             int newTopIndex = currentTop + linesDelta;
             if (newTopIndex < 0) newTopIndex = 0;
@@ -848,7 +848,7 @@ namespace SamModOrganizer
             try
             {
                 _depsIgnoreVScroll = true;
-                presetListBox.TopIndex = newTopIndex;
+                addonListBox.TopIndex = newTopIndex;
             }
             catch
             {
@@ -859,7 +859,7 @@ namespace SamModOrganizer
             }
 
             UpdateDepsVerticalScroll();
-            HidePresetSystemScroll();
+            HideAddonListSystemScroll();
         }
 
         /// <summary>
@@ -906,14 +906,14 @@ namespace SamModOrganizer
         private void BuildDependencyListFromDeps(List<WorkshopDependency> deps)
         {
             currentDependencyRows.Clear();
-            presetListBox.Items.Clear();
+            addonListBox.Items.Clear();
 
             int foundCount = 0;
             int missingCount = 0;
 
             if (deps == null || deps.Count == 0)
             {
-                presetListBox.Items.Add("No addon mods found.");
+                addonListBox.Items.Add("No addon mods found.");
                 UpdateAddonCountLabel(0, 0);
                 return;
             }
@@ -972,7 +972,7 @@ namespace SamModOrganizer
                             ? reqName
                             : reqId);
 
-                    presetListBox.Items.Add(new AddonDepListItem
+                    addonListBox.Items.Add(new AddonDepListItem
                     {
                         DisplayText = displayStatus + displayName,
                         WorkshopId = reqId,
@@ -988,7 +988,7 @@ namespace SamModOrganizer
                     string rawDisplay = !string.IsNullOrEmpty(reqName) ? reqName :
                                         (!string.IsNullOrEmpty(reqId) ? reqId : "Unknown");
 
-                    presetListBox.Items.Add(new AddonDepListItem
+                    addonListBox.Items.Add(new AddonDepListItem
                     {
                         DisplayText = "[MISSING] " + rawDisplay,
                         WorkshopId = reqId,

@@ -21,12 +21,12 @@ namespace SamModOrganizer
     {
         private void CreatePresetsPanel()
         {
-            // Layout depends on presetListBox and runButton positions, so nothing is built until
+            // Layout depends on addonListBox and runButton positions, so nothing is built until
             // both exist.
-            if (presetListBox == null || runButton == null) return;
+            if (addonListBox == null || runButton == null) return;
 
             int margin = 8;
-            int presetsPanelTop = presetListBox.Bottom + margin;
+            int presetsPanelTop = addonListBox.Bottom + margin;
             int presetsPanelHeight = 150; // Keep this taller for when there's space
             int maxBottom = runButton.Top - margin;
             
@@ -39,9 +39,9 @@ namespace SamModOrganizer
 
             presetsPanel = new Panel
             {
-                Left = presetListBox.Left,
+                Left = addonListBox.Left,
                 Top = presetsPanelTop,
-                Width = presetListBox.Width,
+                Width = addonListBox.Width,
                 Height = presetsPanelHeight,
                 BackColor = SystemColors.Control,
                 BorderStyle = BorderStyle.FixedSingle,
@@ -310,13 +310,13 @@ namespace SamModOrganizer
             }
 
             // Position presets area: buttons aligned to bottom near runButton
-            if (btnEnableDeps != null && presetListBox != null)
+            if (btnEnableDeps != null && addonListBox != null)
             {
-                // Dependency buttons sit 6 pixels above runButton, aligned to presetListBox's left
+                // Dependency buttons sit 6 pixels above runButton, aligned to addonListBox's left
                 // edge.
                 int presetsBottomY = runButton.Top - btnEnableDeps.Height - 6;
                 if (presetsBottomY < 0) presetsBottomY = 0;
-                btnEnableDeps.Location = new Point(presetListBox.Left, presetsBottomY);
+                btnEnableDeps.Location = new Point(addonListBox.Left, presetsBottomY);
 
                 // Position btnDisableDeps to the right of btnEnableDeps
                 if (btnDisableDeps != null)

@@ -523,7 +523,7 @@ namespace SamModOrganizer
                                string baseDir = Path.GetFullPath(Path.Combine(modFilePath, "..\\..\\..\\"));
                                gameExePath = Path.Combine(baseDir, exeRelative);
                            }
-                           if (!string.IsNullOrEmpty(modLoadPath)) label1.Text = modLoadPath; else label1.Text = string.Empty;
+                           if (!string.IsNullOrEmpty(modLoadPath)) lblModLoadPath.Text = modLoadPath; else lblModLoadPath.Text = string.Empty;
                            if (!string.IsNullOrEmpty(modFilePath) && Directory.Exists(modFilePath))
                            {
                                bool groFound = false;
@@ -616,7 +616,7 @@ namespace SamModOrganizer
                string searchText = string.Empty;
                // Search is case-insensitive: both the text and the name-plus-tags string are
                // lowercased before the substring test.
-               if (textBox1 != null && !string.IsNullOrEmpty(textBox1.Text)) searchText = textBox1.Text.ToLowerInvariant();
+               if (txtSearch != null && !string.IsNullOrEmpty(txtSearch.Text)) searchText = txtSearch.Text.ToLowerInvariant();
                bool onlyEnabled = (chkShowOnlyEnabled != null && chkShowOnlyEnabled.Checked);
                bool onlyDisabled = (chkShowOnlyDisabled != null && chkShowOnlyDisabled.Checked);
                bool filterActive = !string.IsNullOrEmpty(searchText) || onlyEnabled || onlyDisabled;
@@ -769,11 +769,11 @@ namespace SamModOrganizer
 
            private void LayoutDepsProgressBar()
            {
-               if (_depsProgressBar == null || presetListBox == null) return;
-               _depsProgressBar.Width = presetListBox.Width;
-               _depsProgressBar.Left = presetListBox.Left;
+               if (_depsProgressBar == null || addonListBox == null) return;
+               _depsProgressBar.Width = addonListBox.Width;
+               _depsProgressBar.Left = addonListBox.Left;
                // Under the scroll bar (if visible) or directly under the list
-               int topBase = presetListBox.Bottom;
+               int topBase = addonListBox.Bottom;
                // The bar sits 2 pixels below the horizontal scroll bar when it is visible, and
                // below the list otherwise.
                if (_depsHScroll != null && _depsHScroll.Visible) topBase = _depsHScroll.Bottom;

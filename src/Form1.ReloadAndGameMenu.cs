@@ -290,8 +290,8 @@ namespace SamModOrganizer
                     gameExePath = Path.Combine(baseInstall, exeRelative);
 
                 // Show the load path in the label
-                if (label1 != null)
-                    label1.Text = string.IsNullOrEmpty(modLoadPath) ? string.Empty : modLoadPath;
+                if (lblModLoadPath != null)
+                    lblModLoadPath.Text = string.IsNullOrEmpty(modLoadPath) ? string.Empty : modLoadPath;
 
                 if (!string.IsNullOrEmpty(modFilePath) && Directory.Exists(modFilePath))
                 {
@@ -799,10 +799,10 @@ namespace SamModOrganizer
         /// </summary>
         private void AdjustRequiredModsLayout()
         {
-            if (dataGridView == null || presetListBox == null || pictureBox == null)
+            if (dataGridView == null || addonListBox == null || pictureBox == null)
                 return;
 
-            // The grid shrinks by 120 px only if it stays at least 200 px wide. The preset block
+            // The grid shrinks by 120 px only if it stays at least 200 px wide. The addon list
             // below always grows by 120 px, so on a narrow grid the two can overlap.
             int _gap = dataGridView.Width - 120;
             if (_gap >= 200)
@@ -810,41 +810,41 @@ namespace SamModOrganizer
                 dataGridView.Width = _gap;
             }
 
-            int origLeft = presetListBox.Left;
+            int origLeft = addonListBox.Left;
 
-            presetListBox.Width = presetListBox.Width + 120;
+            addonListBox.Width = addonListBox.Width + 120;
             pictureBox.Width = pictureBox.Width + 120;
-            presetListBox.Left = presetListBox.Left - 120;
+            addonListBox.Left = addonListBox.Left - 120;
             pictureBox.Left = pictureBox.Left - 120;
             pictureBox.Left = pictureBox.Left + 5;
             pictureBox.Left = pictureBox.Left - 5;
             pictureBox.Width = pictureBox.Width + 10;
 
             // The shift is measured after the moves. It is -120, and that is applied to the
-            // controls that follow the preset list.
-            int delta = presetListBox.Left - origLeft;
-            if (label2 != null) label2.Left = label2.Left + delta;
+            // controls that follow the addon list.
+            int delta = addonListBox.Left - origLeft;
+            if (lblAddonMods != null) lblAddonMods.Left = lblAddonMods.Left + delta;
             if (lblAddonCount != null) lblAddonCount.Left += delta;
             if (btnEnableDeps != null) btnEnableDeps.Left += delta;
             if (btnDisableDeps != null) btnDisableDeps.Left += delta;
 
-            // Keep "Required Mods" label directly above the preset list.
+            // Keep the "Addon mods:" label directly above the addon list.
             // (Designer positions are not reliable here; we enforce this at runtime.)
-            if (label2 != null)
+            if (lblAddonMods != null)
             {
-                // label2 was already shifted by delta above. It is then pinned exactly to the
+                // lblAddonMods was already shifted by delta above. It is then pinned exactly to the
                 // list's left edge and placed just above its top.
-                label2.Left = presetListBox.Left;
-                label2.Top = presetListBox.Top - label2.Height;
+                lblAddonMods.Left = addonListBox.Left;
+                lblAddonMods.Top = addonListBox.Top - lblAddonMods.Height;
             }
 
-            // Keep the addon count label vertically aligned with the Required Mods
+            // Keep the addon count label vertically aligned with the "Addon mods:"
             // label and to the right of it. We update its size lightly and anchor
-            // it next to label2 so the layout remains stable on resize and theme changes.
-            if (lblAddonCount != null && label2 != null)
+            // it next to lblAddonMods so the layout remains stable on resize and theme changes.
+            if (lblAddonCount != null && lblAddonMods != null)
             {
                 int prefWidth = 180;
-                int prefHeight = Math.Max(label2.Height + 6,
+                int prefHeight = Math.Max(lblAddonMods.Height + 6,
                     TextRenderer.MeasureText("0", lblAddonCount.Font).Height + 4);
 
                 if (lblAddonCount.Width < prefWidth)
@@ -853,21 +853,21 @@ namespace SamModOrganizer
                 if (lblAddonCount.Height < prefHeight)
                     lblAddonCount.Height = prefHeight;
 
-                // The count label is set 3 px higher than label2. This works with the extra 6 px
+                // The count label is set 3 px higher than lblAddonMods. This works with the extra 6 px
                 // of height to keep the two vertically aligned.
-                lblAddonCount.Top = label2.Top - 3;
-                lblAddonCount.Left = label2.Right + 6;
+                lblAddonCount.Top = lblAddonMods.Top - 3;
+                lblAddonCount.Left = lblAddonMods.Right + 6;
             }
 
-            // Position the mini progress bar just inside the preset list's bottom
+            // Position the mini progress bar just inside the addon list's bottom
             // border, and make sure it's painted above the list.
-            if (_depsProgressBar != null && presetListBox != null)
+            if (_depsProgressBar != null && addonListBox != null)
             {
-                _depsProgressBar.Width = presetListBox.Width;
-                _depsProgressBar.Left = presetListBox.Left;
+                _depsProgressBar.Width = addonListBox.Width;
+                _depsProgressBar.Left = addonListBox.Left;
                 // The bar sits 10 px above the list's bottom edge, so it stays within the list's
                 // bounds. BringToFront keeps it drawn over the list.
-                _depsProgressBar.Top = presetListBox.Bottom - _depsProgressBar.Height - 10;
+                _depsProgressBar.Top = addonListBox.Bottom - _depsProgressBar.Height - 10;
 
                 _depsProgressBar.BringToFront();
             }

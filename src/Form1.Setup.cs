@@ -95,7 +95,7 @@ namespace SamModOrganizer
             // Enable double buffering
             this.DoubleBuffered = true;
             EnableDoubleBuffer(dataGridView);
-            EnableDoubleBuffer(presetListBox);
+            EnableDoubleBuffer(addonListBox);
             
             // Initialize timers
             _depsUpdateTimer = new System.Windows.Forms.Timer();
@@ -130,8 +130,8 @@ namespace SamModOrganizer
             }
             catch {}
             
-            if (presetListBox != null)
-                presetListBox.HorizontalScrollbar = true;
+            if (addonListBox != null)
+                addonListBox.HorizontalScrollbar = true;
             
             // Reading Handle forces the window handle to be created here. Limiting MaximizedBounds
             // to the working area keeps the borderless maximized window from covering the taskbar.
@@ -165,49 +165,49 @@ namespace SamModOrganizer
                 pictureBox.BackColor = _gridBack;
             }
             
-            if (presetListBox != null)
+            if (addonListBox != null)
             {
-                presetListBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
-                presetListBox.Items.Clear();
-                presetListBox.DrawMode = DrawMode.OwnerDrawFixed;
-                presetListBox.DrawItem += new DrawItemEventHandler(presetListBox_DrawItem);
-                presetListBox.MouseDoubleClick += PresetListBox_MouseDoubleClick;
-                presetListBox.IntegralHeight = false;
-                presetListBox.HorizontalScrollbar = false;
-                presetListBox.HorizontalExtent = 0;
-                presetListBox.SizeChanged += (_, __) => { LayoutDepsHorizontalScroll(); UpdateDepsHorizontalScroll(); LayoutDepsVerticalScroll(); UpdateDepsVerticalScroll(); };
+                addonListBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Right;
+                addonListBox.Items.Clear();
+                addonListBox.DrawMode = DrawMode.OwnerDrawFixed;
+                addonListBox.DrawItem += new DrawItemEventHandler(addonListBox_DrawItem);
+                addonListBox.MouseDoubleClick += AddonListBox_MouseDoubleClick;
+                addonListBox.IntegralHeight = false;
+                addonListBox.HorizontalScrollbar = false;
+                addonListBox.HorizontalExtent = 0;
+                addonListBox.SizeChanged += (_, __) => { LayoutDepsHorizontalScroll(); UpdateDepsHorizontalScroll(); LayoutDepsVerticalScroll(); UpdateDepsVerticalScroll(); };
                 // The list is shortened to leave room for the addon buttons and progress bar
                 // placed below it.
-                presetListBox.Height -= 155;
+                addonListBox.Height -= 155;
             }
             
-            if (label2 != null)
+            if (lblAddonMods != null)
             {
-                label2.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-                label2.Text = "Addon mods:";
+                lblAddonMods.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+                lblAddonMods.Text = "Addon mods:";
                 
                 lblAddonCount = new AddonCountLabel();
                 lblAddonCount.AutoSize = false;
                 lblAddonCount.Anchor = AnchorStyles.Top | AnchorStyles.Right;
    lblAddonCount.BackColor = this.BackColor;
             lblAddonCount.ForeColor = _darkTheme ? Color.Gainsboro : Color.Black;
-       lblAddonCount.Font = label2.Font;
-         // The height is the larger of the label2 height plus 6 and one text line plus 4, so the
+       lblAddonCount.Font = lblAddonMods.Font;
+         // The height is the larger of the lblAddonMods height plus 6 and one text line plus 4, so the
          // count text is never clipped whichever font is larger.
-         int desired = Math.Max(label2.Height + 6, TextRenderer.MeasureText("0", lblAddonCount.Font).Height + 4);
+         int desired = Math.Max(lblAddonMods.Height + 6, TextRenderer.MeasureText("0", lblAddonCount.Font).Height + 4);
              
                 lblAddonCount.Width = 180;
                 lblAddonCount.Height = desired;
                 lblAddonCount.MinimumSize = new Size(180, desired);
                 
-                lblAddonCount.Left = label2.Right + 6;
-                lblAddonCount.Top = label2.Top - 3;
+                lblAddonCount.Left = lblAddonMods.Right + 6;
+                lblAddonCount.Top = lblAddonMods.Top - 3;
                 
                 this.Controls.Add(lblAddonCount);
                 UpdateAddonCountLabel(0, 0);
             }
             
-            if (presetListBox != null)
+            if (addonListBox != null)
             {
                 _depsProgressBar = new ProgressBar();
                 _depsProgressBar.Visible = false;
@@ -215,41 +215,41 @@ namespace SamModOrganizer
                 _depsProgressBar.Style = ProgressBarStyle.Marquee;
                 _depsProgressBar.MarqueeAnimationSpeed = 40;
                 _depsProgressBar.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-                _depsProgressBar.Width = presetListBox.Width;
-                _depsProgressBar.Left = presetListBox.Left;
-                // The progress bar sits 10 pixels above the bottom edge of the preset list,
+                _depsProgressBar.Width = addonListBox.Width;
+                _depsProgressBar.Left = addonListBox.Left;
+                // The progress bar sits 10 pixels above the bottom edge of the addon list,
                 // overlapping it. BringToFront keeps it above the list.
-                _depsProgressBar.Top = presetListBox.Bottom - _depsProgressBar.Height - 10;
+                _depsProgressBar.Top = addonListBox.Bottom - _depsProgressBar.Height - 10;
                 
                 this.Controls.Add(_depsProgressBar);
                 _depsProgressBar.BringToFront();
             }
             
-            if (button2 != null)
-                button2.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
+            if (btnEnableAll != null)
+                btnEnableAll.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
             
-            if (button3 != null)
-                button3.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
+            if (btnDisableAll != null)
+                btnDisableAll.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
             
-            if (textBox1 != null)
-                textBox1.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
+            if (txtSearch != null)
+                txtSearch.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
             
-            if (button5 != null)
+            if (btnClearSearch != null)
             {
-                button5.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
-                button5.Text = "Clear";
+                btnClearSearch.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
+                btnClearSearch.Text = "Clear";
             }
             
-            if (button2 != null && button3 != null)
+            if (btnEnableAll != null && btnDisableAll != null)
             {
                 btnRefreshMods = new Button();
                 btnRefreshMods.Text = "Refresh";
-                btnRefreshMods.Height = button2.Height;
-                // The refresh button spans from the left edge of button2 to the right edge of
-                // button3, directly above both.
-                btnRefreshMods.Width = (button3.Right - button2.Left);
-                btnRefreshMods.Left = button2.Left;
-                btnRefreshMods.Top = button2.Top - btnRefreshMods.Height - 4;
+                btnRefreshMods.Height = btnEnableAll.Height;
+                // The refresh button spans from the left edge of btnEnableAll to the right edge of
+                // btnDisableAll, directly above both.
+                btnRefreshMods.Width = (btnDisableAll.Right - btnEnableAll.Left);
+                btnRefreshMods.Left = btnEnableAll.Left;
+                btnRefreshMods.Top = btnEnableAll.Top - btnRefreshMods.Height - 4;
                 btnRefreshMods.Anchor = AnchorStyles.Left | AnchorStyles.Bottom;
                 btnRefreshMods.Click += new EventHandler(BtnRefreshMods_Click);
                 this.Controls.Add(btnRefreshMods);
@@ -263,11 +263,11 @@ namespace SamModOrganizer
             lblGameInfo.ForeColor = System.Drawing.Color.White;
             lblGameInfo.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
             
-            if (textBox1 != null)
+            if (txtSearch != null)
             {
-                lblGameInfo.Width = textBox1.Width;
-                lblGameInfo.Left = textBox1.Left;
-                lblGameInfo.Top = textBox1.Top - lblGameInfo.Height - 11;
+                lblGameInfo.Width = txtSearch.Width;
+                lblGameInfo.Left = txtSearch.Left;
+                lblGameInfo.Top = txtSearch.Top - lblGameInfo.Height - 11;
             }
             else if (dataGridView != null)
             {
@@ -278,14 +278,14 @@ namespace SamModOrganizer
             
             this.Controls.Add(lblGameInfo);
             
-            if (label1 != null)
+            if (lblModLoadPath != null)
             {
                 chkShowOnlyEnabled = new CheckBox();
                 chkShowOnlyEnabled.Text = "Show only enabled";
                 chkShowOnlyEnabled.AutoSize = true;
                 chkShowOnlyEnabled.Anchor = AnchorStyles.Top | AnchorStyles.Left;
-                chkShowOnlyEnabled.Left = label1.Left;
-                chkShowOnlyEnabled.Top = label1.Bottom + 4;
+                chkShowOnlyEnabled.Left = lblModLoadPath.Left;
+                chkShowOnlyEnabled.Top = lblModLoadPath.Bottom + 4;
                 chkShowOnlyEnabled.CheckedChanged += ChkShowOnlyEnabled_CheckedChanged;
                 this.Controls.Add(chkShowOnlyEnabled);
                 
@@ -396,10 +396,10 @@ namespace SamModOrganizer
             btnEnableDeps.Size = new Size(120, 29);
 
             btnEnableDeps.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
-            if (presetListBox != null && runButton != null)
+            if (addonListBox != null && runButton != null)
             {
                 btnEnableDeps.Location = new Point(
-                    presetListBox.Left,
+                    addonListBox.Left,
                     runButton.Top - btnEnableDeps.Height - 6
                 );
             }
@@ -658,7 +658,7 @@ namespace SamModOrganizer
 
         private void UpdateAddonCountLabel(int downloaded, int missing)
         {
-            // The label exists only when label2 was present at construction, so calls before or
+            // The label exists only when lblAddonMods was present at construction, so calls before or
             // without it do nothing.
             if (lblAddonCount == null) return;
             lblAddonCount.SetCounts(downloaded, missing);

@@ -123,7 +123,7 @@ namespace SamModOrganizer
                     Debug.WriteLine($"[TryAutoDetectFromSteam] Success! modFilePath={modFilePath}, modLoadPath={modLoadPath}");
 
                     // Update UI labels if available
-                    if (label1 != null) label1.Text = modLoadPath;
+                    if (lblModLoadPath != null) lblModLoadPath.Text = modLoadPath;
                     
                     // Load mod data
                     if (!string.IsNullOrEmpty(modFilePath) && Directory.Exists(modFilePath))

@@ -123,15 +123,15 @@ namespace SamModOrganizer
         private Label lblGameInfo;
         private AddonCountLabel lblAddonCount;
         private Button btnRefreshMods;
-        private Label label1;
+        private Label lblModLoadPath;
         private DataGridView dataGridView;
         private PictureBox pictureBox;
-        private ListBox presetListBox;
-        private Button button2;
-        private Button button3;
-        private Label label2;
-        private TextBox textBox1;
-        private Button button5;
+        private ListBox addonListBox;
+        private Button btnEnableAll;
+        private Button btnDisableAll;
+        private Label lblAddonMods;
+        private TextBox txtSearch;
+        private Button btnClearSearch;
         private ContextMenuStrip _gridCopyContextMenu;
         private ContextMenuStrip _lockInHeaderMenu;
         private ContextMenuStrip _runButtonMenu;
@@ -579,7 +579,7 @@ namespace SamModOrganizer
 
         /// <summary>
         /// Lays out Switch Game, Editor and Run from right to left, keeping them right of
-        /// button5/button3.
+        /// btnClearSearch/btnDisableAll.
         /// </summary>
         private void UpdateBottomRightButtonsLayout()
             {
@@ -593,10 +593,10 @@ namespace SamModOrganizer
             int availableWidth = ClientSize.Width - rightInset;
 
             int startX = 8;
-            if (button5 != null && button5.Visible)
-                startX = Math.Max(startX, button5.Right + gap);
-            if (button3 != null && button3.Visible)
-                startX = Math.Max(startX, button3.Right + gap);
+            if (btnClearSearch != null && btnClearSearch.Visible)
+                startX = Math.Max(startX, btnClearSearch.Right + gap);
+            if (btnDisableAll != null && btnDisableAll.Visible)
+                startX = Math.Max(startX, btnDisableAll.Right + gap);
 
             bool hasEditorButton = btnRunEditor != null && btnRunEditor.Visible;
 

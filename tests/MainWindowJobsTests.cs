@@ -43,7 +43,7 @@ namespace SamModOrganizer.Tests
                 Assert.Equal(new[] { "1002" }, w.ProgramFile("MultiManager_Locks_Fusion.txt"));
 
                 // Enable All leaves it off.
-                w.Field<Button>("button2").PerformClick();
+                w.Field<Button>("btnEnableAll").PerformClick();
                 Assert.False(w.IsEnabled("Weapon Pack"));
 
                 w.Call("EnsureLockHeaderMenu");
@@ -70,7 +70,7 @@ namespace SamModOrganizer.Tests
                 Assert.Equal(new[] { "1002" }, w.ProgramFile("MultiManager_LockIn_Fusion.txt"));
 
                 // Disable All and Disable Addons (Big Arena requires Weapon Pack) leave it on.
-                w.Field<Button>("button3").PerformClick();
+                w.Field<Button>("btnDisableAll").PerformClick();
                 Assert.True(w.IsEnabled("Weapon Pack"));
                 Assert.False(w.IsEnabled("Big Arena"));
 
@@ -134,9 +134,9 @@ namespace SamModOrganizer.Tests
                 Assert.Equal(new[] { "Tag: weapons", "Tag: maps" }, menu.Items.OfType<ToolStripMenuItem>().Where(i => i.Checked).Select(i => i.Text));
                 Assert.True(menu.ShowCheckMargin || menu.ShowImageMargin);
                 menu.Close();
-                w.Field<TextBox>("textBox1").Text = "weapons";
+                w.Field<TextBox>("txtSearch").Text = "weapons";
                 Assert.Contains("Big Arena", w.VisibleNames);
-                w.Field<TextBox>("textBox1").Text = "";
+                w.Field<TextBox>("txtSearch").Text = "";
 
                 RightClickThen("Clear tags");
                 Assert.Equal("", row.Cells["Tags"].Value);

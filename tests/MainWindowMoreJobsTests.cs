@@ -59,7 +59,7 @@ namespace SamModOrganizer.Tests
             using (var w = new MainWindow(beforeStart: apps => TestUi.Put(Path.Combine(apps, "workshop", "content", "564310", "1004", "zz1004.txt"), "zz1004#Big Weapon Pack#")))
             {
                 w.Select("Big Arena");
-                var list = w.Field<ListBox>("presetListBox");
+                var list = w.Field<ListBox>("addonListBox");
                 TestUi.PumpUntil(() => list.Items.Count == 2);
                 Assert.Equal(new[] { "[ON]  Weapon Pack", "[MISSING] Missing Textures" }, list.Items.Cast<object>().Select(i => i.ToString()));
                 Assert.Equal("1/1", w.Field<Label>("lblAddonCount").Text);

@@ -75,11 +75,11 @@ namespace SamModOrganizer.Tests
         {
             using (var w = new MainWindow())
             {
-                w.Field<Button>("button3").PerformClick();
+                w.Field<Button>("btnDisableAll").PerformClick();
                 Assert.All(FusionMods, n => Assert.False(w.IsEnabled(n)));
                 Assert.Equal(3, Directory.GetFiles(Path.GetDirectoryName(w.ModernDisabledMarker("Serious Sam Fusion 2017", "x")), "*.disabled").Length);
 
-                w.Field<Button>("button2").PerformClick();
+                w.Field<Button>("btnEnableAll").PerformClick();
                 Assert.All(FusionMods, n => Assert.True(w.IsEnabled(n)));
                 Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(w.ModernDisabledMarker("Serious Sam Fusion 2017", "x")), "*.disabled"));
             }
@@ -90,11 +90,11 @@ namespace SamModOrganizer.Tests
         {
             using (var w = new MainWindow())
             {
-                var search = w.Field<TextBox>("textBox1");
+                var search = w.Field<TextBox>("txtSearch");
                 search.Text = "arena";
                 Assert.Equal(new[] { "Big Arena" }, w.VisibleNames);
 
-                w.Field<Button>("button5").PerformClick();
+                w.Field<Button>("btnClearSearch").PerformClick();
                 Assert.Equal("", search.Text);
                 Assert.Equal(FusionMods, w.VisibleNames.OrderBy(n => n));
             }

@@ -195,8 +195,8 @@ namespace SamModOrganizer
                 6);
 
             float trackLength = track.Width;
-            float t2 = (float)(_value - _minimum) / range;
-            float thumbX = track.Left + t2 * (trackLength - _thumbWidth);
+            float t = (float)(_value - _minimum) / range;
+            float thumbX = track.Left + t * (trackLength - _thumbWidth);
             var thumb = new RectangleF(thumbX, rect.Y + 2 + 3f, _thumbWidth, rect.Height - 4 - 3f);
 
             if (thumb.Contains(e.Location))

@@ -236,12 +236,12 @@ namespace SamModOrganizer
                                 Log(ex, $"LoadData: Error getting jpg for {txtPath}");
                             }
 
-                            string groFileName;
+                            string modCode;
                             string rawTitle;
 
                             // A txt that cannot be parsed is skipped, so a mod folder can hold
                             // several txt files and produce zero or more rows.
-                            if (!TryReadModInfo(txtPath, out groFileName, out rawTitle))
+                            if (!TryReadModInfo(txtPath, out modCode, out rawTitle))
                             {
                                 Debug.WriteLine($"[LoadData] Failed to read mod info from {txtPath}");
                                 continue;
@@ -320,7 +320,7 @@ namespace SamModOrganizer
                                 folder,
                                 txtFileName,
                                 jpgName,
-                                groFileName,
+                                modCode,
                                 modUrl,
                                 tagsString
                             );
@@ -423,8 +423,7 @@ namespace SamModOrganizer
             // Each call bumps the version so async dependency loads started for an earlier
             // selection can tell they are stale and drop their result; unchecked lets the counter
             // wrap instead of throwing on overflow.
-            int currentVersion = unchecked(++_depsVersion);
-            int version = currentVersion;
+            int version = unchecked(++_depsVersion);
 
             currentDependencyRows.Clear();
             addonListBox.Items.Clear();

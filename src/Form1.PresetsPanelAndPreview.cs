@@ -701,7 +701,6 @@ namespace SamModOrganizer
             }
 
             Image? src = null;
-            Bitmap? bmp = null;
 
             try
             {
@@ -722,8 +721,6 @@ namespace SamModOrganizer
                 pictureBox.SizeMode = PictureBoxSizeMode.CenterImage;
                 pictureBox.Image = rendered;
                 _currentPreviewPath = imagePath;
-                // ownership transferred where appropriate; avoid double-dispose
-                bmp = null;
             }
             catch (UnauthorizedAccessException uaex) { Log(uaex, "UpdatePreviewForSelectedRow: access denied reading image file"); ClearPreviewUI(); }
             catch (IOException ioex) { Log(ioex, "UpdatePreviewForSelectedRow: IO error reading image file"); ClearPreviewUI(); }
@@ -733,7 +730,6 @@ namespace SamModOrganizer
             finally
             {
                 if (src != null) SafeDispose(src, "UpdatePreviewForSelectedRow: disposing src");
-                if (bmp != null) SafeDispose(bmp, "UpdatePreviewForSelectedRow: disposing bmp (not assigned to cache/pictureBox)");
             }
         }
     }

@@ -599,11 +599,11 @@ namespace SamModOrganizer
                    }
                    selected = dataGridView.SelectedRows.Count;
                }
-               var sb = $"Current game: {gameName} | Mods: {total} | Enabled: {enabled} | GRO size: {groSize} | Free space: {freeSpace}";
+               var infoText = $"Current game: {gameName} | Mods: {total} | Enabled: {enabled} | GRO size: {groSize} | Free space: {freeSpace}";
                if (selected > 0)
-                   lblGameInfo.Text = $"{sb} | Selected mods: {selected}";
+                   lblGameInfo.Text = $"{infoText} | Selected mods: {selected}";
                else
-                   lblGameInfo.Text = sb;
+                   lblGameInfo.Text = infoText;
            }
 
            private void ApplyFilters()

@@ -524,7 +524,7 @@ namespace SamModOrganizer
             btnSwitchGame?.Invalidate();
         }
 
-        /// <summary>Tag and icon centered as one group; tag is <c>SS</c> / <c>SF</c> / <c>BF</c> / <c>TH</c> (see <see cref="GetShortGameTag"/>).</summary>
+        /// <summary>Tag and icon centered as one group; tag is <c>Fusion</c> / <c>SM</c> / <c>SS4</c> / <c>BFE</c> / <c>TSE</c> (see <see cref="GetShortGameTag"/>).</summary>
         private void BtnSwitchGame_PaintSwitchGameContent(object? sender, PaintEventArgs e)
         {
             if (sender is not Button b)
@@ -675,15 +675,15 @@ namespace SamModOrganizer
                 if (!_installedGames.Contains(kind))
                     continue;
 
-                string short1 = GetShortGameTag(kind);
-                string legacyTag;
+                string shortTag = GetShortGameTag(kind);
+                string itemText;
                 GameSettings? gs;
                 if (_games != null && _games.TryGetValue(kind, out gs) && gs != null)
-                    legacyTag = $"{short1} - {gs.DisplayName}";
+                    itemText = $"{shortTag} - {gs.DisplayName}";
                 else
-                    legacyTag = short1;
+                    itemText = shortTag;
 
-                var item = new ToolStripMenuItem(legacyTag);
+                var item = new ToolStripMenuItem(itemText);
                 item.BackColor = bg;
                 item.ForeColor = text;
 
@@ -804,10 +804,10 @@ namespace SamModOrganizer
 
             // The grid shrinks by 120 px only if it stays at least 200 px wide. The addon list
             // below always grows by 120 px, so on a narrow grid the two can overlap.
-            int _gap = dataGridView.Width - 120;
-            if (_gap >= 200)
+            int narrowedWidth = dataGridView.Width - 120;
+            if (narrowedWidth >= 200)
             {
-                dataGridView.Width = _gap;
+                dataGridView.Width = narrowedWidth;
             }
 
             int origLeft = addonListBox.Left;

@@ -14,14 +14,14 @@ namespace SamModOrganizer
         {
             try
             {
-                foreach (string _path in Directory.GetDirectories(path))
+                foreach (string dir in Directory.GetDirectories(path))
                 {
-                    if (_path.EndsWith(@"workshop\content\1792250"))
+                    if (dir.EndsWith(@"workshop\content\1792250"))
                     {
-                        return _path;
+                        return dir;
                     }
 
-                    string result = SteamPath(_path);
+                    string result = SteamPath(dir);
                     if (result != null)
                     {
                         return result; 

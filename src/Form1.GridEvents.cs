@@ -379,25 +379,25 @@ namespace SamModOrganizer
             try
             {
                 // Theme variable
-                Color eBtnActiveBG = _darkTheme ? Color.FromArgb(40, 40, 45) : Color.White;
-                Color eBtnActiveTick = Color.FromArgb(0, 204, 0);
-                Color eBtnInactiveBG = eBtnActiveBG;
-                Color eBtnInactiveBorder = _darkTheme ? Color.Gainsboro : Color.Black;
-                Color eBtnInactiveTick = Color.White;
+                Color baseBG = _darkTheme ? Color.FromArgb(40, 40, 45) : Color.White;
+                Color eBtnActiveBG = Color.FromArgb(0, 204, 0);
+                Color eBtnInactiveBG = baseBG;
+                Color eBtnBorder = _darkTheme ? Color.Gainsboro : Color.Black;
+                Color eBtnTick = Color.White;
                 float eBtnTickWidth = 2f;
 
                 Color fBtnActiveBG = Color.FromArgb(255, 128, 0);
-                Color fBtnInactiveBG = eBtnActiveBG;
-                Color fBtnActiveBorder = _darkTheme ? Color.Gainsboro : Color.Black;
-                Color fBtnInactiveBorder = Color.White;
+                Color fBtnInactiveBG = baseBG;
+                Color fBtnBorder = _darkTheme ? Color.Gainsboro : Color.Black;
+                Color fBtnStar = Color.White;
 
                 Color lBtnActiveBG = Color.FromArgb(255, 0, 0);
-                Color lBtnInactiveBG = eBtnActiveBG;
-                Color lBtnActiveBorder = _darkTheme ? Color.Gainsboro : Color.Black;
+                Color lBtnInactiveBG = baseBG;
+                Color lBtnBorder = _darkTheme ? Color.Gainsboro : Color.Black;
 
                 Color liBtnActiveBG = Color.FromArgb(0, 204, 0);
-                Color liBtnInactiveBG = eBtnActiveBG;
-                Color liBtnActiveBorder = _darkTheme ? Color.Gainsboro : Color.Black;
+                Color liBtnInactiveBG = baseBG;
+                Color liBtnBorder = _darkTheme ? Color.Gainsboro : Color.Black;
 
                 if (string.Equals(colName, "CheckBox", StringComparison.Ordinal))
                 {
@@ -416,16 +416,16 @@ namespace SamModOrganizer
                     }
                     catch { isChecked = false; }
 
-                    Color cellBack = isChecked ? eBtnActiveTick : eBtnInactiveBG;
+                    Color cellBack = isChecked ? eBtnActiveBG : eBtnInactiveBG;
                     using (var bgBrush = new SolidBrush(cellBack))
-                    using (var borderPen = new Pen(eBtnInactiveBorder))
+                    using (var borderPen = new Pen(eBtnBorder))
                     {
                         g.FillRectangle(bgBrush, rect);
                         g.DrawRectangle(borderPen, rect);
 
                         if (isChecked)
                         {
-                            using (var tickPen = new Pen(eBtnInactiveTick, eBtnTickWidth))
+                            using (var tickPen = new Pen(eBtnTick, eBtnTickWidth))
                             {
                                 tickPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
                                 tickPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
@@ -468,7 +468,7 @@ namespace SamModOrganizer
 
                     Color fillColor = isChecked ? fBtnActiveBG : fBtnInactiveBG;
                     using (var bgBrush = new SolidBrush(fillColor))
-                    using (var borderPen = new Pen(fBtnActiveBorder))
+                    using (var borderPen = new Pen(fBtnBorder))
                     {
                         g.FillRectangle(bgBrush, rect);
                         g.DrawRectangle(borderPen, rect);
@@ -480,7 +480,7 @@ namespace SamModOrganizer
                             var font = e.CellStyle.Font ?? dataGridView.Font;
                             var textFlags = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix;
 
-                            TextRenderer.DrawText(g, "★", font, rect, fBtnInactiveBorder, textFlags);
+                            TextRenderer.DrawText(g, "★", font, rect, fBtnStar, textFlags);
                         }
                     }
 
@@ -508,7 +508,7 @@ namespace SamModOrganizer
                     Color fillColor = isChecked
                         ? (isLockIn ? liBtnActiveBG : lBtnActiveBG)
                         : (isLockIn ? liBtnInactiveBG : lBtnInactiveBG);
-                    Color borderColor = isLockIn ? liBtnActiveBorder : lBtnActiveBorder;
+                    Color borderColor = isLockIn ? liBtnBorder : lBtnBorder;
 
                     using (var bgBrush = new SolidBrush(fillColor))
                     using (var borderPen = new Pen(borderColor))
